@@ -65,7 +65,7 @@ namespace LorveLix
             i.Name = Str(d, "versionName");
             i.File = Str(d, "file");
             long.TryParse(Str(d, "size"), out i.Size);
-            // Lower-cased because Good compares it to Updater.FileSha256 as an exact string.
+            // Lower-cased because Good compares it to HmiUpdate.Sha256Of as an exact string.
             i.Sha256 = Str(d, "sha256").Trim().ToLowerInvariant();
             // File must be a bare name, with no separator, drive colon or "..", so that
             // Path.Combine stays inside LocalDir or the cache. A failed TryParse leaves 0, which
@@ -81,7 +81,7 @@ namespace LorveLix
             // Length is checked first, so a file of the wrong size is never hashed.
             return File.Exists(path)
                 && new FileInfo(path).Length == info.Size
-                && Updater.FileSha256(path) == info.Sha256;
+                && HmiUpdate.Sha256Of(path) == info.Sha256;
         }
 
         // 캐시에 APK 확보(+크기/해시 검증). 다른 버전/무결성 실패 캐시는 정리.

@@ -410,7 +410,7 @@ namespace LorveLix
 
         private Item[] items = new Item[0];
 
-        public void Set(Item[] list)
+        public void Set(params Item[] list)
         {
             // Keeps the caller's array. Later changes to its items show on the next repaint. Null
             // becomes an empty strip.

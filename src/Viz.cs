@@ -73,7 +73,7 @@ namespace LorveLix
         }
 
         /// <summary>コントロールのフォントファミリーで、指定サイズ・太さのフォントを返す。</summary>
-        public static Font F(Control c, float size, bool bold)
+        public static Font F(Control c, float size, bool bold = false)
         {
             string fam = c.Font.FontFamily.Name;
             // The key is family, invariant-culture size and weight. Equal requests share one

@@ -565,7 +565,7 @@ namespace LorveLix
 			{
 				if (control is Theme.CardPanel && control.Visible)
 				{
-					Viz.Card(e.Graphics, control.Bounds, raise: true);
+					Viz.Card(e.Graphics, control.Bounds, shadow: true);
 				}
 			}
 		}

@@ -1,0 +1,7 @@
+using Xunit;
+namespace LorveLix.Tests {
+    public class SmokeTests {
+        [Fact]
+        public void Builds() { Assert.Equal("ko", Lang.Code); }
+    }
+}
