@@ -8,7 +8,7 @@ namespace LorveLix {
         public static int Layout;   // 0 = 기록 중심, 1 = 요약 중심
         public const int LayoutCount = 2;
 
-        private const string IniPath = @"C:\Ralrovan\Metal\system\design.ini";
+        private static readonly string IniPath = Path.Combine(@"C:\Ralrovan\Metal\system", "design.ini");
 
         /// <summary>
         /// Both settings are reset before reading, so a missing file, a read error or an

@@ -20,7 +20,7 @@ namespace LorveLix
 	internal static class NetSync
 	{
 		public const int DefaultPort = 18090;
-		const string IniPath = @"C:\Ralrovan\Metal\system\netsync.ini";
+		static readonly string IniPath = Path.Combine(@"C:\Ralrovan\Metal\system", "netsync.ini");
 		public const string LogDir = @"C:\Ralrovan\ALU\log";
 		public const string CombiRoot = @"C:\Ralrovan\Combi";
 		public static bool Enabled = true;
