@@ -8,10 +8,12 @@ namespace LorveLix.Tests {
         static Control marshal;
 
         static Ui() {
+            // The thread may not touch this class's statics before the constructor ends.
             ManualResetEvent ready = new ManualResetEvent(false);
+            Control made = null;
             Thread t = new Thread(() => {
-                marshal = new Control();
-                marshal.CreateControl();
+                made = new Control();
+                made.CreateControl();
                 ready.Set();
                 Application.Run();
             });
@@ -19,6 +21,7 @@ namespace LorveLix.Tests {
             t.IsBackground = true;
             t.Start();
             ready.WaitOne();
+            marshal = made;
         }
 
         public static void Run(Action a) {
