@@ -8,12 +8,12 @@ namespace LorveLix.Tests {
         static Control marshal;
 
         static Ui() {
-            // The thread may not touch this class's statics before the constructor ends.
             ManualResetEvent ready = new ManualResetEvent(false);
-            Control made = null;
+            // The thread fills a local: touching a static of Ui there would wait for this constructor.
+            Control c = null;
             Thread t = new Thread(() => {
-                made = new Control();
-                made.CreateControl();
+                c = new Control();
+                c.CreateControl();
                 ready.Set();
                 Application.Run();
             });
@@ -21,7 +21,7 @@ namespace LorveLix.Tests {
             t.IsBackground = true;
             t.Start();
             ready.WaitOne();
-            marshal = made;
+            marshal = c;
         }
 
         public static void Run(Action a) {
