@@ -13,6 +13,10 @@ up)
     "$here/server.sh" "$STATE/server" >/dev/null
     ip netns exec "$LAN-pc" python3 "$here/ftp.py" "$STATE/server" >"$STATE/ftp.log" 2>&1 &
     echo $! >"$STATE/ftp.pid"
+    for i in $(seq 50); do
+        ip netns exec "$LAN-pc" bash -c 'echo >/dev/tcp/127.0.0.1/10021' 2>/dev/null && break
+        sleep 0.2
+    done
     "$here/hmi.sh" up
     ip netns exec "$LAN-term" python3 "$here/terminal.py" >"$STATE/terminal.log" 2>&1 &
     echo $! >"$STATE/terminal.pid"
