@@ -139,7 +139,7 @@ def status():
         if len(f) < 5:
             continue
         typ, val = int(f[1]), int(f[2])
-        st["prod"] = int(f[3])
+        st["prod"] = int(f[3]) if int(f[3]) in PRODUCTS else st["prod"]
         if typ == 14:
             ng += 1
             sig = val
@@ -216,8 +216,8 @@ def main():
                     m.group(1), int(m.group(2)), m.group(3), int(m.group(4)), m.group(5))).start()
             elif not m and not st["busy"]:
                 st["upd"] = ""  # the receiver has ended the job (done, failed or replaced)
-        except (OSError, ValueError) as e:
-            print("receiver:", e, flush=True)
+        except Exception as e:  # receiver away, or a line it could not read: go on next second
+            print("terminal:", e, flush=True)
         time.sleep(max(0.05, 1 - (time.time() - t0)))
 
 

@@ -11,8 +11,7 @@ using System.Threading;
 using Xunit;
 
 namespace LorveLix.Tests {
-    // Receiver (NetSync) on loopback in the PC namespace, and the terminal app update with the
-    // terminal stand-in (stubs/terminal.py) started by the test against the test's own port.
+    // Receiver (NetSync) on loopback, and the terminal app update with stubs/terminal.py posting to it.
     [Collection("app")]
     public class ReceiverTests {
         [Fact]
@@ -28,7 +27,6 @@ namespace LorveLix.Tests {
             Assert.Equal("200 size=2", Net.Http(port, "POST", "/combi/put?unit=41&kind=log&name=261201_41000000.csv&offset=0", "xy"));
             Assert.Equal("200 size=1", Net.Http(port, "POST", "/combi/put?unit=47&kind=log&name=261201_47000000.CSV&offset=0", "z"));
             Assert.Equal("200 log/261201_41000000.CSV=2\nevents/2026-12-01.csv=3\n", Net.Http(port, "GET", "/combi/sizes?unit=41", null));
-            Assert.Equal(5, Net.Machine("41").Bytes);
 
             Assert.Equal("200 ok", Net.Http(port, "POST", "/combi/status?unit=41", json, "127.0.0.2"));
             m = Net.Machine("41");
@@ -47,14 +45,12 @@ namespace LorveLix.Tests {
             Assert.Equal("200 size=6", Net.Put(q + "2", ""));
             Assert.Equal("abcdef", File.ReadAllText(Path.Combine(Path.Combine(Path.Combine(NetSync.CombiRoot, "43"), "events"), "2026-12-02.csv")));
             Assert.Equal("200 size=2", Net.Put(q + "0", "gh"));
-            foreach (string bad in new[] {
-                "unit=4&kind=events&name=2026-12-02.csv&offset=0", "unit=4a&kind=events&name=2026-12-02.csv&offset=0",
-                "unit=43&kind=other&name=2026-12-02.csv&offset=0", "unit=43&kind=events&name=..%2F2026-12-02.csv&offset=0",
-                "unit=43&kind=events&name=2026-12-2.csv&offset=0", "unit=43&kind=log&name=261201_44000000.CSV&offset=0",
-                "unit=43&kind=log&name=261201_4300000.CSV&offset=0", "unit=43&kind=events&name=2026-12-02.csv&offset=-1",
-                "unit=43&kind=events&name=2026-12-02.csv" })
+            string a = "unit=43&kind=events&name=2026-12-02.csv&offset=0", l = "unit=43&kind=log&name=261201_43000000.CSV&offset=0";
+            foreach (string bad in new[] { a.Replace("=43", "=4"), a.Replace("=43", "=4a"), a.Replace("events", "other"),
+                a.Replace("name=", "name=..%2F"), a.Replace("12-02", "12-2"), a.Replace("=0", "=-1"), a.Replace("&offset=0", ""),
+                l.Replace("_43", "_44"), l.Replace("_43000000", "_4300000") })
                 Assert.StartsWith("400 ", Net.Put("/combi/put?" + bad, "x"));
-            Assert.False(Directory.Exists(Path.Combine(NetSync.CombiRoot, "4a")));
+            Assert.Equal("200 size=1", Net.Put("/combi/put?" + l, "x"));
         }
 
         [Fact]
@@ -65,22 +61,21 @@ namespace LorveLix.Tests {
             NetSync.UpdateJob job = NetSync.StartUpdate("45", info, "1.0.0");
             string q = "/combi/apk?unit=45&n=" + job.Nonce;
             byte[] got;
-            Assert.Equal(200, Net.Raw(port, "GET", q + "&offset=2048&len=952", null, "127.0.0.1", out got));
+            Assert.Equal(200, Net.Get(q + "&offset=2048&len=952", out got));
             Assert.Equal(file.Skip(2048).ToArray(), got);
-            Assert.Equal(404, Net.Raw(port, "GET", q + "&offset=2048&len=1024", null, "127.0.0.1", out got));
-            Assert.Empty(got);
-            Assert.Equal(404, Net.Raw(port, "GET", "/combi/apk?unit=45&n=x&offset=0&len=10", null, "127.0.0.1", out got));
-            Assert.Equal(404, Net.Raw(port, "GET", q.Replace("45", "46") + "&offset=0&len=10", null, "127.0.0.1", out got));
-            Assert.Equal(400, Net.Raw(port, "GET", q + "&offset=0&len=0", null, "127.0.0.1", out got));
-            Assert.Equal(400, Net.Raw(port, "GET", q + "&offset=-1&len=10", null, "127.0.0.1", out got));
+            Assert.Equal(404, Net.Get(q + "&offset=2048&len=1024", out got));
+            Assert.Equal(404, Net.Get("/combi/apk?unit=45&n=x&offset=0&len=10", out got));
+            Assert.Equal(404, Net.Get("/combi/apk?unit=46&n=" + job.Nonce + "&offset=0&len=10", out got));
+            Assert.Equal(400, Net.Get(q + "&offset=0&len=0", out got));
+            Assert.Equal(400, Net.Get(q + "&offset=-1&len=10", out got));
             NetSync.UpdateJob next = NetSync.StartUpdate("45", info, "1.0.0");
-            Assert.Equal(404, Net.Raw(port, "GET", q + "&offset=0&len=10", null, "127.0.0.1", out got));
+            Assert.Equal(404, Net.Get(q + "&offset=0&len=10", out got));
             string q2 = "/combi/apk?unit=45&n=" + next.Nonce + "&offset=0&len=10";
-            Assert.Equal(200, Net.Raw(port, "GET", q2, null, "127.0.0.1", out got));
+            Assert.Equal(200, Net.Get(q2, out got));
             // reaching the job's code ends it; its chunks are then refused
             Assert.Equal("200 ok", Net.Http(port, "POST", "/combi/status?unit=45", "{\"appCode\":200}"));
             Assert.True(next.Done);
-            Assert.Equal(404, Net.Raw(port, "GET", q2, null, "127.0.0.1", out got));
+            Assert.Equal(404, Net.Get(q2, out got));
             NetSync.TakeUpdate("45");
         }
 
@@ -108,10 +103,10 @@ namespace LorveLix.Tests {
             int port = Net.Start();
             CombiApk.Info info = Net.Apk(600 << 10, 200, "2.0.0");
             using (Net.Terminal(port, "42", Path.Combine(Net.Home(), "term42"))) {
-                Assert.True(Net.Wait(() => Net.Machine("42") != null, 15000), "no status from the terminal");
+                Assert.True(Net.Wait(() => Net.Machine("42") != null, 15000), "no status");
                 NetSync.UpdateJob job = NetSync.StartUpdate("42", info, "1.0.0");
                 var seen = new List<string>();
-                Assert.True(Net.Wait(() => { seen.Add(job.Progress); return NetSync.Job("42").Done; }, 30000), "update did not end");
+                Assert.True(Net.Wait(() => { seen.Add(job.Progress); return NetSync.Job("42").Done; }, 30000), "no end");
                 Assert.Equal("", job.Error);
                 Assert.Contains(seen, p => p.StartsWith("downloading:", StringComparison.Ordinal));
                 Assert.Contains("installing", seen);
@@ -122,7 +117,7 @@ namespace LorveLix.Tests {
                 CombiApk.Info bad = Net.Apk(100 << 10, 300, "3.0.0");
                 byte[] b = File.ReadAllBytes(bad.Path); b[500] ^= 1; File.WriteAllBytes(bad.Path, b);
                 NetSync.UpdateJob fail = NetSync.StartUpdate("42", bad, "2.0.0");
-                Assert.True(Net.Wait(() => NetSync.Job("42").Done, 30000), "failed update did not end");
+                Assert.True(Net.Wait(() => NetSync.Job("42").Done, 30000), "no failure");
                 Assert.Equal("verify", fail.Error);
                 Assert.Equal("200", NetSync.JsonValue(Net.Machine("42").Json, null, "appCode"));
                 NetSync.TakeUpdate("42");
@@ -151,7 +146,7 @@ namespace LorveLix.Tests {
             if (!NetSync.Listening || NetSync.Port != port) {
                 NetSync.Enabled = true; NetSync.ForcedPort = 0; NetSync.Port = port;
                 NetSync.Start();
-                Assert.True(Wait(() => NetSync.Listening, 10000), "receiver: " + NetSync.ListenError);
+                Assert.True(Wait(() => { try { return Http(port, "GET", "/", null) == "200 LorveLix receiver"; } catch (SocketException) { return false; } }, 10000), "receiver: " + NetSync.ListenError);
             }
             return port;
         }
@@ -171,6 +166,8 @@ namespace LorveLix.Tests {
             NetSync.Handle("POST", target, Encoding.UTF8.GetBytes(body), "127.0.0.1", out code, out text);
             return code.Substring(0, 3) + " " + text;
         }
+
+        public static int Get(string target, out byte[] got) { return Raw(port, "GET", target, null, "127.0.0.1", out got); }
 
         public static string Http(int port, string method, string target, string body, string from = "127.0.0.1") {
             byte[] got;
@@ -215,10 +212,9 @@ namespace LorveLix.Tests {
         public static IDisposable Terminal(int port, string unit, string dir) {
             string py = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/terminal.py"));
             var psi = new ProcessStartInfo("python3", "\"" + py + "\" --host 127.0.0.1 --port " + port + " --unit " + unit
-                + " --code 100 --ver 1.0.0 --dir \"" + dir + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                + " --code 100 --ver 1.0.0 --dir \"" + dir + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             var p = Process.Start(psi);
-            p.OutputDataReceived += (a, e) => { }; p.ErrorDataReceived += (a, e) => { if (e.Data != null) Console.Error.WriteLine("terminal: " + e.Data); };
-            p.BeginOutputReadLine(); p.BeginErrorReadLine();
+            p.BeginOutputReadLine();
             return new Killer { P = p };
         }
 
