@@ -18,7 +18,7 @@ up)
         sleep 0.2
     done
     "$here/hmi.sh" up
-    ip netns exec "$LAN-term" python3 "$here/terminal.py" >"$STATE/terminal.log" 2>&1 &
+    ip netns exec "$LAN-term" env NET="$NET" python3 "$here/terminal.py" --dir "$STATE/terminal" >"$STATE/terminal.log" 2>&1 &
     echo $! >"$STATE/terminal.pid"
     "$here/printer.sh" >/dev/null 2>&1 || echo "printer stand-in: not started" >&2
     ;;
