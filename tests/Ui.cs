@@ -9,9 +9,11 @@ namespace LorveLix.Tests {
 
         static Ui() {
             ManualResetEvent ready = new ManualResetEvent(false);
+            // The thread fills a local: touching a static of Ui there would wait for this constructor.
+            Control c = null;
             Thread t = new Thread(() => {
-                marshal = new Control();
-                marshal.CreateControl();
+                c = new Control();
+                c.CreateControl();
                 ready.Set();
                 Application.Run();
             });
@@ -19,6 +21,7 @@ namespace LorveLix.Tests {
             t.IsBackground = true;
             t.Start();
             ready.WaitOne();
+            marshal = c;
         }
 
         public static void Run(Action a) {
