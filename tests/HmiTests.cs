@@ -12,24 +12,26 @@ using Xunit;
 namespace LorveLix.Tests {
     // Jobs 7-10 against the HMI stand-in (stubs/hmi.sh): NM_TEST_HMI is its address, NM_HMI_PASS its pi password.
     [Collection("app")]
-    public class HmiTests {
+    public class HmiTests : IDisposable {
         static readonly string Ip = Environment.GetEnvironmentVariable("NM_TEST_HMI") ?? "";
         static readonly string Pass = Environment.GetEnvironmentVariable("NM_HMI_PASS") ?? "hmi-stand-in";
         static readonly string Today = DateTime.Now.ToString("yyyy-MM-dd");
+
+        readonly string tmp = Path.Combine(Path.GetTempPath(), "lx-hmi-" + Guid.NewGuid().ToString("N"));
 
         public HmiTests() {
             Assert.True(Ip != "", "NM_TEST_HMI is not set");
             HmiUpdate.SshPass = Pass;
         }
 
+        public void Dispose() { try { Directory.Delete(tmp, true); } catch (IOException) { } }
+
         static string Sh(string cmd) {
             using (var c = new SshClient(HmiUpdate.Conn(Ip, Pass))) { c.Connect(); return c.RunCommand(cmd).Result.Trim(); }
         }
 
-        static string TempDir(string name) {
-            string d = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(d);
-            return d;
+        string TempDir(string name) {
+            return Directory.CreateDirectory(Path.Combine(tmp, name)).FullName;
         }
 
         static bool Wait(Func<bool> cond, int ms) {
@@ -39,12 +41,12 @@ namespace LorveLix.Tests {
         }
 
         // A package as the server offers it: stubs/hmi/WCMD with other VERSION/VARIANT lines, and its version.json.
-        static HmiUpdate.Package Pkg(string dir, string version, string builtFor, string variant = "raspi4") {
+        static HmiUpdate.Package Pkg(string dir, string version, string builtFor) {
             string src = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "hmi", "WCMD");
             string text = Regex.Replace(File.ReadAllText(src), "(?m)^VERSION=.*$", "VERSION=" + version);
             text = Regex.Replace(text, "(?m)^VARIANT=.*$", "VARIANT=" + builtFor);
             Directory.CreateDirectory(dir);
-            var p = new HmiUpdate.Package { Variant = variant, Version = version, File = "WCMD_" + version + ".sqfs" };
+            var p = new HmiUpdate.Package { Variant = "raspi4", Version = version, File = "WCMD_" + version + ".sqfs" };
             p.LocalPath = Path.Combine(dir, p.File);
             p.JsonPath = Path.Combine(dir, "version.json");
             File.WriteAllText(p.LocalPath, text);
@@ -55,8 +57,8 @@ namespace LorveLix.Tests {
             return p;
         }
 
-        static void Install(HmiUpdate.Device d, string version, string builtFor) {
-            HmiUpdate.Install(d, Pkg(TempDir("lx-pkg"), version, builtFor), Pass, s => { }, n => { });
+        void Install(HmiUpdate.Device d, string version, string builtFor) {
+            HmiUpdate.Install(d, Pkg(TempDir(version + builtFor), version, builtFor), Pass, s => { }, n => { });
         }
 
         [Fact]
@@ -83,7 +85,7 @@ namespace LorveLix.Tests {
 
         [Fact]
         public void PullWritesEventsAndMetalLogOnce() {
-            string root = TempDir("lx-pull");
+            string root = TempDir("pull");
             Environment.SetEnvironmentVariable("NM_HMI_HISTORY_ROOT", root);
             try {
                 var d = new HmiUpdate.Device { Ip = Ip };    // no unit yet: DeviceNumber of WCMD.conf
@@ -129,7 +131,7 @@ namespace LorveLix.Tests {
             Assert.Equal("1.9.2 raspi4 True", d.Version + " " + d.Variant + " " + d.Probed);
             try {
                 var steps = new System.Collections.Generic.List<string>();
-                HmiUpdate.Install(d, Pkg(TempDir("lx-pkg"), "1.10.1", "raspi4"), Pass, steps.Add, n => { });
+                HmiUpdate.Install(d, Pkg(TempDir("pkg"), "1.10.1", "raspi4"), Pass, steps.Add, n => { });
                 Assert.Equal(4, steps.Count);
                 Assert.Equal("1.10.1 1.10.1", d.Version + " " + Sh("pgrep -x WCMD >/dev/null && apps/WCMD/WCMD --version"));
                 Assert.Equal("1.9.2 1.10.1", Sh("head -2 apps/WCMD/update/pending").Replace("\n", " "));
@@ -143,7 +145,7 @@ namespace LorveLix.Tests {
 
         [Fact]
         public void FormRefusesInstallWhileRunning() {
-            string data = TempDir("lx-data");
+            string data = TempDir("data");
             Pkg(Path.Combine(data, "Ralrovan", "HmiUpdate", "raspi4"), "1.10.1", "raspi4");   // the form's cached server package
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             Environment.SetEnvironmentVariable("NM_HMI_OFFLINE_TEST", "1");
@@ -179,7 +181,7 @@ namespace LorveLix.Tests {
         // NetStatusForm's 「이력 가져오기」 with a wrong pi password: asks once, then reports the second failure.
         [Fact]
         public void WrongPasswordAsksOnce() {
-            string root = TempDir("lx-pull");
+            string root = TempDir("pull");
             Environment.SetEnvironmentVariable("NM_HMI_HISTORY_ROOT", root);
             HmiUpdate.SshPass = "wrong-" + Pass;
             NetStatusForm form = null;
@@ -219,13 +221,13 @@ namespace LorveLix.Tests {
         // The stick is a folder bind-mounted on itself in this test's own mount namespace (ip netns exec).
         [Fact]
         public void UsbStickRefusedAndMakeUsbWritesPackage() {
-            string stick = TempDir("lx-usb");
+            string stick = TempDir("usb");
             Run("mount", "--bind " + stick + " " + stick);
             Environment.SetEnvironmentVariable("NM_HMI_USB_TEST", stick);
             try {
                 DriveInfo di = HmiUpdate.RemovableDrives().Single(x => x.Name == stick);
                 Assert.False(HmiUpdate.IsReadableByHmi(di));      // its format is the host's, not FAT/NTFS
-                var p = Pkg(TempDir("lx-pkg"), "1.10.1", "raspi4");
+                var p = Pkg(TempDir("pkg"), "1.10.1", "raspi4");
                 string dir = HmiUpdate.MakeUsb(di, p);
                 Assert.Equal(Path.Combine(stick, "ralrovan", "update", "raspi4"), dir);
                 Assert.Equal(p.Sha256, HmiUpdate.Sha256Of(Path.Combine(dir, p.File)));
