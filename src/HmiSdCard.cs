@@ -89,15 +89,15 @@ namespace LorveLix
 
             Image im = new Image();
             im.Variant = variant;
-            im.File = Str(d, "file");
-            long.TryParse(Str(d, "size"), out im.Size);
-            im.Sha256 = Str(d, "sha256").ToLowerInvariant();
-            long.TryParse(Str(d, "rawSize"), out im.RawSize);
-            im.Built = Str(d, "built");
-            im.Hmi = Str(d, "hmi");
-            int.TryParse(Str(d, "minCardGb"), out im.MinCardGb);
-            long.TryParse(Str(d, "slotOffset"), out im.SlotOffset);
-            long.TryParse(Str(d, "slotSize"), out im.SlotSize);
+            im.File = HmiUpdate.Str(d, "file");
+            long.TryParse(HmiUpdate.Str(d, "size"), out im.Size);
+            im.Sha256 = HmiUpdate.Str(d, "sha256").ToLowerInvariant();
+            long.TryParse(HmiUpdate.Str(d, "rawSize"), out im.RawSize);
+            im.Built = HmiUpdate.Str(d, "built");
+            im.Hmi = HmiUpdate.Str(d, "hmi");
+            int.TryParse(HmiUpdate.Str(d, "minCardGb"), out im.MinCardGb);
+            long.TryParse(HmiUpdate.Str(d, "slotOffset"), out im.SlotOffset);
+            long.TryParse(HmiUpdate.Str(d, "slotSize"), out im.SlotSize);
 
             if (im.File == "" || im.File.IndexOfAny(new char[] { '/', '\\', ':' }) >= 0 || im.File.Contains("..")
                 || im.Sha256.Length != 64 || im.RawSize <= 0
@@ -106,14 +106,6 @@ namespace LorveLix
 
             im.LocalPath = Path.Combine(dir, im.File);
             return im;
-        }
-
-        private static string Str(Dictionary<string, object> d, string k)
-        {
-            object v;
-            if (!d.TryGetValue(k, out v) || v == null) return "";
-            if (v is double) return ((double)v).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-            return v.ToString();
         }
 
         // 크기만 본다(큰 파일이라 sha256 은 쓰기 직전에 Write 가 본다).

@@ -132,7 +132,7 @@ namespace LorveLix
             return p;
         }
 
-        private static string Str(Dictionary<string, object> d, string k)
+        internal static string Str(Dictionary<string, object> d, string k)
         {
             object v;
             if (!d.TryGetValue(k, out v) || v == null) return "";
