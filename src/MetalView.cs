@@ -51,6 +51,7 @@ namespace LorveLix {
             labelUnit.AutoSize = true;
             Controls.Add(labelUnit);
             unitBar = new SegmentBar();
+            unitBar.Visible = false;
             Controls.Add(unitBar);
 
             buttonReload = new Button();
@@ -155,6 +156,8 @@ namespace LorveLix {
             Controls.Remove(unitBar);
             unitBar.Dispose();
             unitBar = new SegmentBar(units.ToArray());
+            // 기기가 없으면 막대를 감춘다 (빈 막대는 칸을 나눌 수 없다).
+            unitBar.Visible = units.Count > 0;
             Controls.Add(unitBar);
             unitBar.SetSelected(Math.Max(0, units.IndexOf(s.LastUnitNum.ToString("d2"))));
             unitBar.SelectedChanged += (a, b) => FillDates();
