@@ -28,7 +28,8 @@ namespace LorveLix {
 
             StartPosition = FormStartPosition.CenterScreen;
             AutoScaleMode = AutoScaleMode.None;
-            ClientSize = new Size(1400, 860);
+            Rectangle wa = Screen.PrimaryScreen.WorkingArea;
+            ClientSize = new Size(Math.Min(1400, wa.Width - 40), Math.Min(860, wa.Height - 60));
             MinimumSize = new Size(1000, 640);
             BackColor = Theme.Ground;
             ForeColor = Theme.Text;

@@ -17,7 +17,7 @@ namespace LorveLix {
         // 기록 표 칸: 구분, 제품번호, 제품명, R, G, 시각, 추가 값 여섯. 칸 c 는 기록 줄의 c+2 번째 값이다.
         static readonly string[] columns = { "구분", "제품번호", "제품명", "R", "G", "시각",
             "추가 1", "추가 2", "추가 3", "추가 4", "추가 5", "추가 6" };
-        static readonly int[] weights = { 90, 70, 170, 55, 55, 80, 55, 55, 55, 55, 55, 55 };
+        static readonly int[] weights = { 100, 70, 160, 55, 55, 80, 55, 55, 55, 55, 55, 55 };
 
         readonly RecordGrid grid = new RecordGrid();
         RecordStore store;
@@ -317,15 +317,21 @@ namespace LorveLix {
             doc.BeginPrint += (a, e) => page = 0;
             doc.PrintPage += (a, e) => {
                 Graphics g = e.Graphics;
-                Rectangle r = e.MarginBounds;
-                float rowH = r.Height / (float)(PageRows + 3);
+                // 인쇄기에는 점(1/72 인치) 단위로 그린다: Mono 의 인쇄 면(PostScript)은 글 위치를 늘 점으로 읽어, 기본
+                // 단위(1/100 인치)로는 글이 선과 어긋나거나 빠진다. 미리보기 그림은 기본 단위 그대로 (점 단위면 Mono 가 글을 빠뜨린다).
+                float u = 1f;
+                if (!doc.PrintController.IsPreview) { g.PageUnit = GraphicsUnit.Point; u = 0.72f; }
+                Rectangle mb = e.MarginBounds;
+                RectangleF r = new RectangleF(mb.X * u, mb.Y * u, mb.Width * u, mb.Height * u);
+                float rowH = r.Height / (PageRows + 3);
                 float[] x = new float[columns.Length + 1];
                 int total = 0;
                 foreach (int wt in weights) total += wt;
                 x[0] = r.Left;
                 for (int c = 0; c < columns.Length; c++) x[c + 1] = x[c] + r.Width * weights[c] / (float)total;
-                using (Font head = new Font(Theme.BodyFont.FontFamily, 11f, FontStyle.Bold))
-                using (Font body = new Font(Theme.BodyFont.FontFamily, 8f))
+                // 글꼴 크기도 쪽 단위(World)로 준다: 점 단위 쪽에서 Mono 는 점 크기 글꼴을 4/3 배로 키운다.
+                using (Font head = new Font(Theme.BodyFont.FontFamily, 11f * u / 0.72f, FontStyle.Bold, GraphicsUnit.World))
+                using (Font body = new Font(Theme.BodyFont.FontFamily, 8f * u / 0.72f, FontStyle.Regular, GraphicsUnit.World))
                 using (StringFormat left = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
                 using (StringFormat right = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center })
                 using (Pen line = new Pen(Color.Gray, 0.5f)) {
