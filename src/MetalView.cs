@@ -290,7 +290,10 @@ namespace LorveLix {
         }
 
         protected override void Dispose(bool disposing) {
-            if (disposing) progress.Dispose();
+            if (disposing) {
+                progress.Dispose();
+                if (store != null) store.Dispose();
+            }
             base.Dispose(disposing);
         }
 
