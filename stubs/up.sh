@@ -20,7 +20,7 @@ up)
     "$here/hmi.sh" up
     ip netns exec "$LAN-term" env NET="$NET" python3 "$here/terminal.py" --dir "$STATE/terminal" >"$STATE/terminal.log" 2>&1 &
     echo $! >"$STATE/terminal.pid"
-    "$here/printer.sh" >/dev/null 2>&1 || echo "printer stand-in: not started" >&2
+    ip netns exec "$LAN-pc" "$here/printer.sh" >/dev/null 2>&1 || echo "printer stand-in: not started" >&2
     ;;
 down)
     for p in ftp terminal; do
