@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the Android COMBI monitor: the terminal app on a weighing / metal detecting line
 that reports to the manager PC's receiver (NetSync). Run it in the terminal namespace:
-    ip netns exec "$LAN-term" python3 stubs/terminal.py [--unit 03] [--code 100] [--ver 1.0.0]
+    ip netns exec "$LAN-term" python3 stubs/terminal.py [--unit 03] [--code 20] [--ver 2.0.0]
 Every second it
   - posts its status JSON to http://<host>:<port>/combi/status?unit=NN (connected, run, appCode,
     appVer, mgrUpd 1, total, product, weight and metal blocks, upd while an update runs);
@@ -23,8 +23,8 @@ ap = argparse.ArgumentParser()
 ap.add_argument("--host", default=E.get("NM_TERM_HOST") or E.get("NET", "10.77.0") + ".1")
 ap.add_argument("--port", type=int, default=int(E.get("NM_TERM_PORT", "18090")))
 ap.add_argument("--unit", default=E.get("NM_TERM_UNIT", "03"))
-ap.add_argument("--code", type=int, default=int(E.get("NM_TERM_CODE", "100")))
-ap.add_argument("--ver", default=E.get("NM_TERM_VER", "1.0.0"))
+ap.add_argument("--code", type=int, default=int(E.get("NM_TERM_CODE", "20")))
+ap.add_argument("--ver", default=E.get("NM_TERM_VER", "2.0.0"))
 ap.add_argument("--dir", default=E.get("NM_TERM_DIR", ""))
 ap.add_argument("--run", action="store_true", default=E.get("NM_TERM_RUN", "") == "1")
 a = ap.parse_args()
