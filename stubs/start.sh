@@ -2,7 +2,8 @@
 # The README's start command: builds when needed, brings the private network and every stand-in up
 # (stubs/up.sh) and starts Program.exe in the manager PC's namespace with NM_FTP_HOST pointing at the FTP
 # stand-in, in a working folder of its own (RUN_DIR, default ~/lorvelix-run), under xvfb-run when there is
-# no display. Program options pass through: stubs/start.sh -port=18090 -apkdir=/some/folder
+# no display, with the USB stick and SD card stand-ins (NM_HMI_USB_TEST, NM_HMI_SD_TEST) under $STATE.
+# Program options pass through: stubs/start.sh -port=18090 -apkdir=/some/folder
 set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
@@ -19,7 +20,12 @@ mkdir -p "$run"
 cd "$run"
 x=""
 [ -z "${DISPLAY:-}" ] && x="xvfb-run -a"
-ip netns exec "$LAN-pc" env NM_FTP_HOST=127.0.0.1:10021 ${DISPLAY:+DISPLAY=$DISPLAY} $x mono "$exe" "$@"
+# The USB stick: a folder bind-mounted on itself, so it is a drive of its own; the SD card: a 2 GB file.
+usb=$STATE/usb card=$STATE/sdcard.img
+mkdir -p "$usb"
+[ -f "$card" ] || truncate -s 2G "$card"
+ip netns exec "$LAN-pc" env NM_FTP_HOST=127.0.0.1:10021 NM_HMI_USB_TEST="$usb" NM_HMI_SD_TEST="$card" \
+    sh -c 'mount --bind "$NM_HMI_USB_TEST" "$NM_HMI_USB_TEST" && exec "$@"' sh $x mono "$exe" "$@"
 rc=$?
 "$root/stubs/up.sh" down >/dev/null 2>&1
 exit $rc
