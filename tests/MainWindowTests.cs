@@ -18,13 +18,18 @@ namespace LorveLix.Tests {
         readonly string old = Environment.CurrentDirectory;
         readonly string dir = Path.Combine(Path.GetTempPath(), "mw-" + Guid.NewGuid().ToString("N"));
 
+        // The program's -port= test option: the terminal stand-in of the test network posts to the default port.
+        const int TestPort = 18190;
+
         public MainWindowTests() {
             Directory.CreateDirectory(dir);
             Environment.CurrentDirectory = dir;
+            NetSync.ForcedPort = TestPort;
         }
 
         public void Dispose() {
             Ui.Run(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); });
+            NetSync.ForcedPort = 0;
             NetSync.Port = NetSync.DefaultPort;
             RecordStore.NoDb = false;
             Theme.Dark = Design.Dark = false;
@@ -221,7 +226,7 @@ namespace LorveLix.Tests {
                 .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(box))));
             Ui.Run(() => box.Close());
             Assert.Contains("포트는 1024 ~ 65535 사이로 넣으세요", said);
-            Assert.Equal(NetSync.DefaultPort, NetSync.Port);
+            Assert.Equal(TestPort, NetSync.Port);
             Assert.False(File.Exists(ini));
 
             Ui.Run(() => { port.Text = "18111"; apply.PerformClick(); });
