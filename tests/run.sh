@@ -12,7 +12,7 @@ stubs/up.sh up || exit 1
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 work=$(mktemp -d)
 (cd "$work" && ip netns exec "$LAN-pc" env NM_FTP_HOST=127.0.0.1:10021 NM_TEST_HMI="$NET.2" NM_TEST_TERM="$NET.3" \
-    NM_TEST_SERVER="$STATE/server" xvfb-run -a mono "$runner" "$root/tests/bin/Debug/net48/Tests.dll" -noshadow "$@")
+    NM_TEST_SERVER="$STATE/server" xvfb-run -a mono "$runner" "$root/tests/bin/Debug/net48/Tests.dll" "$@")
 rc=$?
 stubs/up.sh down >/dev/null 2>&1
 rm -rf "$work"
