@@ -32,7 +32,6 @@ namespace LorveLix {
         InfoText textStatus, textDay;
         KpiStrip kpi;
         Theme.CardPanel cardDates, cardRows;
-        Label titleDates, titleRows;
         DataGridView gridDates, gridRows;
         List<string> units = new List<string>();           // 막대의 기기번호들
         readonly List<int> dateSlots = new List<int>();   // 날짜 목록 줄 → 기록 칸 번호
@@ -70,10 +69,10 @@ namespace LorveLix {
             kpi = new KpiStrip();
             Controls.Add(kpi);
 
-            cardDates = Card("날짜", out titleDates);
+            cardDates = Card("날짜");
             gridDates = Grid(cardDates, "날짜", "건수");
             gridDates.SelectionChanged += (a, b) => { if (!busy) ShowDay(); };
-            cardRows = Card("검출 기록", out titleRows);
+            cardRows = Card("검출 기록");
             textDay = new InfoText();
             textDay.Align = ContentAlignment.MiddleRight;
             cardRows.Controls.Add(textDay);
@@ -89,10 +88,10 @@ namespace LorveLix {
             ShowStatus();
         }
 
-        Theme.CardPanel Card(string title, out Label label) {
+        Theme.CardPanel Card(string title) {
             Theme.CardPanel c = new Theme.CardPanel();
             c.HeaderHeight = 40;
-            label = new Label();
+            Label label = new Label();
             label.Text = title;
             label.Tag = "cardtitle";
             label.AutoSize = true;
