@@ -17,7 +17,6 @@ namespace LorveLix {
         MetalView metal;
         WeightView weight;
         Timer timer;
-        bool weightOpened;
 
         public Form1() {
             Design.Load();
@@ -87,10 +86,7 @@ namespace LorveLix {
             bool w = tabs.Selected == 1;
             metal.Visible = !w;
             weight.Visible = w;
-            if (w && !weightOpened) {
-                weightOpened = true;
-                weight.Open();
-            }
+            if (w) weight.Open();
         }
 
         // 수신 상태: 포트와 본 장비 수, 꺼짐, 또는 포트 오류 (네트워크 상태 창의 상태 줄과 같은 색).

@@ -189,12 +189,17 @@ namespace LorveLix
         static List<FileInfo> ListFiles()
         {
             var list = new List<FileInfo>();
-            // Metal is listed before ALU. BuildSlots treats this as the read order for LastUnit
-            // and EndPart. GetFiles does not recurse.
+            // Metal is listed before ALU, each folder by name. BuildSlots treats this as the read
+            // order for LastUnit and EndPart. GetFiles does not recurse.
             foreach (string dir in new string[] { MetalLogDir, AluLogDir })
             {
                 var d = new DirectoryInfo(dir);
-                if (d.Exists) list.AddRange(d.GetFiles());
+                if (d.Exists)
+                {
+                    FileInfo[] files = d.GetFiles();
+                    Array.Sort(files, (a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Name, b.Name));
+                    list.AddRange(files);
+                }
                 else
                 {
                     // A folder that cannot be created contributes no files.

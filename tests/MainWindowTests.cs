@@ -145,6 +145,14 @@ namespace LorveLix.Tests {
             Assert.Contains("기기번호 05 · 2026-12-01 · 25건\n", after);
             Assert.Contains("08:00:24;", after);
             Assert.DoesNotContain("기기번호 07", after);
+
+            // 「다시 읽기」 chooses the unit of the newest file by name, whatever order the folder lists.
+            Log("261210_02000000.CSV", "2026-12-10", 2);
+            Log("261218_03000000.CSV", "2026-12-18", 2);
+            Log("261211_02000000.CSV", "2026-12-11", 2);
+            Ui.Run(() => Btn(Metal(f), "다시 읽기").PerformClick());
+            Loaded(f);
+            Assert.StartsWith("기기번호 03 · 2026-12-18", Ui.Get(() => Metal(f).Controls.OfType<Theme.CardPanel>().ElementAt(1).Controls.OfType<InfoText>().Single().Value));
         }
 
         [Fact]
@@ -237,11 +245,20 @@ namespace LorveLix.Tests {
 
             // 「금속검출 기록 다시 읽기」 from the weight tab: reads the logs again and shows the metal tab.
             Log("261204_09000000.CSV", "2026-12-04", 3);
-            Ui.Run(() => f.Controls.OfType<TabStrip>().Single().SetSelected(1));
+            Directory.CreateDirectory(Path.Combine(NetSync.CombiRoot, "06"));
+            TabStrip tabs = Ui.Get(() => f.Controls.OfType<TabStrip>().Single());
+            Ui.Run(() => tabs.SetSelected(1));
+            // Events of a new unit arrive after the weight tab was first shown.
+            using (var c = new WebClient()) {
+                c.Proxy = null;
+                c.UploadString("http://127.0.0.1:18111/combi/put?unit=08&kind=events&name=2026-12-04.csv&offset=0", "x");
+            }
             Ui.Run(() => Btn(ns, "금속검출 기록 다시 읽기").PerformClick());
             Assert.True(Ui.Get(() => ns.IsDisposed && Metal(f).Visible && f.Controls.OfType<TabStrip>().Single().Selected == 0));
             Loaded(f);
             Assert.Contains("기기번호 09 · 2026-12-04 · 3건", Dump(f));
+            Ui.Run(() => tabs.SetSelected(1));
+            Assert.Contains("08", Ui.Get(() => f.Controls.OfType<WeightView>().Single().Controls.OfType<ComboBox>().First().Items.Cast<string>().ToArray()));
         }
     }
 }
