@@ -181,6 +181,9 @@ namespace LorveLix
                 packages.Clear();       // 버튼은 항상 서버에 새로 묻습니다. 받아 둔 파일이 남아 있으면 확인이 안 됩니다.
                 missingVariants.Clear();
                 FetchPackage("raspi4", true);
+                // 이미 확인한 장비의 다른 기종 파일도 다시 받습니다.
+                foreach (HmiUpdate.Device d in devices)
+                    if (d.Probed && d.Variant != "raspi4") FetchPackage(d.Variant, false);
                 apkInfo = null;
                 FetchApk();
             };

@@ -216,8 +216,10 @@ namespace LorveLix {
             }
             NetSync.Enabled = checkEnable.Checked;
             NetSync.Port = port;
-            // Settings are saved before the listener restarts with the new port.
-            NetSync.SaveSettings();
+            // Settings are saved before the listener restarts with the new port. A failed save is
+            // told, and the listener still restarts with the new values for this run.
+            if (!NetSync.SaveSettings())
+                MessageBox.Show(this, T("설정을 저장하지 못했습니다"), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             NetSync.Start();
             Tick();
         }
@@ -380,8 +382,8 @@ namespace LorveLix {
                     // Bumping both counters lets this window highlight the reload button and lets
                     // other views see new data.
                     if (r.Changed > 0) {
-                        NetSync.LogChanges++;
-                        NetSync.EventChanges++;
+                        Interlocked.Increment(ref NetSync.LogChanges);
+                        Interlocked.Increment(ref NetSync.EventChanges);
                     }
                     MessageBox.Show(this,
                         Lang.F("이력을 가져왔습니다 — 기기번호 {0} : 운영이력 {1}일({2}건), 금속검출 기록 {3}일", r.Unit, r.Days, r.Events, r.MetalDays) + "\r\n\r\n" +

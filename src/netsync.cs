@@ -162,14 +162,16 @@ namespace LorveLix
 			catch (Exception) { }
 			if (ForcedPort > 0) Port = ForcedPort;
 		}
-		public static void SaveSettings()
+		// False when the file could not be written.
+		public static bool SaveSettings()
 		{
 			try
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(IniPath));
 				File.WriteAllLines(IniPath, new[] { "enabled=" + (Enabled ? "1" : "0"), "port=" + Port.ToString(CultureInfo.InvariantCulture) });
+				return true;
 			}
-			catch (Exception) { }
+			catch (Exception) { return false; }
 		}
 
 		// ---- 서버 --------------------------------------------------------------
@@ -213,8 +215,8 @@ namespace LorveLix
 				}
 				catch (Exception ex)
 				{
-					Listening = false;
 					if (gen != generation) return; // 멈춤 신호로 닫힘
+					Listening = false;
 					ListenError = ex.Message;
 				}
 				finally { try { if (l != null) l.Stop(); } catch (Exception) { } }
@@ -385,7 +387,7 @@ namespace LorveLix
 				}
 				catch (Exception ex) { code = "500 Error"; text = ex.Message; return; }
 				Touch(unit, ip, null, body.Length);
-				if (kind == "log") LogChanges++; else EventChanges++;
+				if (kind == "log") Interlocked.Increment(ref LogChanges); else Interlocked.Increment(ref EventChanges);
 				code = "200 OK";
 			}
 		}

@@ -196,6 +196,15 @@ namespace LorveLix.Tests
                     Assert.Equal(Lang.F("{0} 버전으로 업데이트할 수 있습니다", "1.10.0"), note("1.9.2"));
                     Assert.Equal(Lang.T("최신"), note("1.10.0"));
                     Assert.Equal("", note("1.10.1"));
+
+                    // 「다시 확인」 asks again for the package of a device already probed (as ProbeAsync fetched it), not only for the main one.
+                    var cm = new HmiUpdate.Device { Ip = "192.0.2.10", Probed = true, Version = "1.9.2", Variant = "comfilepi" };
+                    MethodInfo fetch = typeof(HmiUpdateForm).GetMethod("FetchPackage", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Ui.Run(() => { ((List<HmiUpdate.Device>)Field(f, "devices")).Add(cm); fetch.Invoke(f, new object[] { "comfilepi", false }); });
+                    Assert.True(Ui.WaitFor(() => packages.ContainsKey("comfilepi"), 20000));
+                    Ui.Run(() => ((System.Windows.Forms.Button)Field(f, "buttonRefresh")).PerformClick());
+                    Assert.True(Ui.WaitFor(() => (string)((object[])cells.Invoke(f, new object[] { cm }))[5] ==
+                        Lang.F("{0} 버전으로 업데이트할 수 있습니다", "1.10.0"), 20000));
                 }
                 finally { Ui.Run(() => f.Close()); }
             });
