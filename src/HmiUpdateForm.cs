@@ -198,8 +198,8 @@ namespace LorveLix
             grid = new DataGridView();
             string[] headers = { "종류", "주소", "기기번호", "지금 버전", "상태", "진행" };
             foreach (string s in headers) grid.Columns.Add("c" + grid.Columns.Count, s);
-            int[] w1 = { 130, 110, 70, 120, 70, 300 };
-            for (int i = 0; i < w1.Length; i++) grid.Columns[i].FillWeight = w1[i];
+            int[] weights = { 130, 110, 70, 120, 70, 300 };
+            for (int i = 0; i < weights.Length; i++) grid.Columns[i].FillWeight = weights[i];
 
             cardGrid = new Theme.CardPanel();
             cardGrid.Location = new Point(pad, 86);
@@ -366,10 +366,10 @@ namespace LorveLix
             x += textIp.Width + 8;
             buttonAdd.SetBounds(x, y, Fit(buttonAdd, 70), 30);
 
-            int b5 = Fit(buttonInstall, 110);
-            int b6 = Fit(buttonFind, 100);
-            buttonInstall.SetBounds(w - pad - b5, y, b5, 30);
-            buttonFind.SetBounds(buttonInstall.Left - 10 - b6, y, b6, 30);
+            int installW = Fit(buttonInstall, 110);
+            int findW = Fit(buttonFind, 100);
+            buttonInstall.SetBounds(w - pad - installW, y, installW, 30);
+            buttonFind.SetBounds(buttonInstall.Left - 10 - findW, y, findW, 30);
 
             int usbW = Fit(buttonUsb, 90);
             buttonUsb.SetBounds(comboDrive.Right + 10, 367, usbW, 30);
