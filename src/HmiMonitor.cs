@@ -21,7 +21,7 @@ namespace LorveLix
                 // Repeated calls do nothing while a finder exists.
                 if (finder != null) return;            // 이미 가동 중
                 finder = new HmiUpdate.Finder();
-                finder.Status = new Action<string, byte[]>(OnStatus);
+                finder.Status = OnStatus;
                 finder.Start();
                 finder.Sweep();
                 // Addresses added to Extra after Start are not picked up here. A failing address
@@ -53,9 +53,9 @@ namespace LorveLix
             int unit = I32(d, 1);
             if (unit < 0) return;                      // 장비번호 못 읽음
             // The name field holds at most 50 bytes from offset 18 and ends at the first NUL.
-            int nl = 0;
-            while (nl < 50 && d[18 + nl] != 0) nl++;
-            string pname = Encoding.UTF8.GetString(d, 18, nl)
+            int nameLen = 0;
+            while (nameLen < 50 && d[18 + nameLen] != 0) nameLen++;
+            string pname = Encoding.UTF8.GetString(d, 18, nameLen)
                 .Replace("\"", "").Replace("\\", "").Replace("{", "(").Replace("}", ")").Trim();
             int mode = I32(d, 148);
             // Mode 1 reports metal only, 2 reports weight only, and any other value reports both.
@@ -63,9 +63,9 @@ namespace LorveLix
             bool metalMode = mode != 2;
             int nG = I32(d, 108), nH = I32(d, 112), nI = I32(d, 116), nK = I32(d, 120);
             int nL = I32(d, 124), nM = I32(d, 128), nN = I32(d, 132);
-            int ngC = I32(d, 104), goC = I32(d, 144);
+            int metalNg = I32(d, 104), metalGood = I32(d, 144);
             // The sum is taken as long so that seven large counters cannot overflow int.
-            long total = sizeMode ? (long)nG + nH + nI + nK + nL + nM + nN : (long)ngC + goC;
+            long total = sizeMode ? (long)nG + nH + nI + nK + nL + nM + nN : (long)metalNg + metalGood;
 
             StringBuilder j = new StringBuilder(400);
             j.Append("{\"connected\":").Append(d[14] != 0 ? "true" : "false");
@@ -78,10 +78,10 @@ namespace LorveLix
             // Parts 1, 4 and 0 give "1.4.0". When all three are zero, dsp is left out.
             if (d.Length >= 176 && BitConverter.ToUInt16(d, 152) >= 1)
             {
-                int sa = BitConverter.ToUInt16(d, 154), sb = BitConverter.ToUInt16(d, 156);
-                int sc = BitConverter.ToUInt16(d, 158);
-                if (sa != 0 || sb != 0 || sc != 0)
-                    dsp = sa + "." + sb + "." + sc;
+                int major = BitConverter.ToUInt16(d, 154), minor = BitConverter.ToUInt16(d, 156);
+                int patch = BitConverter.ToUInt16(d, 158);
+                if (major != 0 || minor != 0 || patch != 0)
+                    dsp = major + "." + minor + "." + patch;
                 // 모델 칸(16바이트)에서 글자·숫자·'.'·'-'만 남긴다.
                 int n = 0;
                 while (n < 16 && d[160 + n] != 0) n++;
@@ -107,7 +107,7 @@ namespace LorveLix
             {
                 j.Append(",\"metal\":{\"signal\":").Append(BitConverter.ToUInt16(d, 68))
                     .Append(",\"sensitivity\":").Append(I32(d, 76))
-                    .Append(",\"ng\":").Append(ngC).Append(",\"good\":").Append(goC).Append('}');
+                    .Append(",\"ng\":").Append(metalNg).Append(",\"good\":").Append(metalGood).Append('}');
                 // 버전 2 이상 프레임의 176번 칸 첫 비트 = 탈산기. 칸이 없으면 안 단다.
                 if (d.Length >= 178 && BitConverter.ToUInt16(d, 152) >= 2
                     && (BitConverter.ToUInt16(d, 176) & 1) != 0)

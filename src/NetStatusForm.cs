@@ -239,21 +239,21 @@ namespace LorveLix {
 
             var machines = NetSync.Machines();
 
-            int noMetal = 0, withMetal = 0;
+            int metalCount = 0, deoxCount = 0;
             foreach (var m in machines) {
                 // Machines with no metal "ng" value count toward neither label. If every reporting
                 // machine is a deoxidiser type, the header reads 탈산소제 누락. If both kinds report, it
                 // shows both names and the column widens from 110 to 190.
                 if (NetSync.JsonValue(m.Json, "metal", "ng") == "") continue;
-                if (MachineBoard.IsDeox(m)) withMetal++; else noMetal++;
+                if (MachineBoard.IsDeox(m)) deoxCount++; else metalCount++;
             }
-            string head = withMetal == 0 ? T("금속 검출")
-                : noMetal == 0 ? T("탈산소제 누락")
+            string head = deoxCount == 0 ? T("금속 검출")
+                : metalCount == 0 ? T("탈산소제 누락")
                 : T("금속 검출") + " / " + T("탈산소제 누락");
             // The header and weight are assigned only on change, for the same reason.
             if (gridMachines.Columns[MetalColumn].HeaderText != head)
                 gridMachines.Columns[MetalColumn].HeaderText = head;
-            float metalWidth = withMetal > 0 && noMetal > 0 ? 190 : 110;
+            float metalWidth = deoxCount > 0 && metalCount > 0 ? 190 : 110;
             if (gridMachines.Columns[MetalColumn].FillWeight != metalWidth)
                 gridMachines.Columns[MetalColumn].FillWeight = metalWidth;
 

@@ -231,21 +231,21 @@ namespace LorveLix
 				var s = c.GetStream();
 				string ip = ((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString();
 				// 헤더 끝까지 읽는다: 한 번의 Read로 헤더가 다 오지 않을 수 있음
-				var rb = new byte[65536];
+				var buf = new byte[65536];
 				var head = new MemoryStream();
-				int de = -1;
-				while (de < 0)
+				int headEnd = -1;
+				while (headEnd < 0)
 				{
-					int n0 = s.Read(rb, 0, rb.Length);
-					if (n0 <= 0) return;
-					head.Write(rb, 0, n0);
-					de = FindHeadEnd(head);
+					int read = s.Read(buf, 0, buf.Length);
+					if (read <= 0) return;
+					head.Write(buf, 0, read);
+					headEnd = FindHeadEnd(head);
 					// The 16 KiB limit applies only while no header end has been found. A single
 					// read of up to 64 KiB that holds the whole header still passes.
-					if (de < 0 && head.Length > 16 * 1024) return; // 헤더가 너무 김
+					if (headEnd < 0 && head.Length > 16 * 1024) return; // 헤더가 너무 김
 				}
-				var pb = head.ToArray();
-				string[] lines = Encoding.ASCII.GetString(pb, 0, de).Split(new[] { "\r\n" }, StringSplitOptions.None);
+				var received = head.ToArray();
+				string[] lines = Encoding.ASCII.GetString(received, 0, headEnd).Split(new[] { "\r\n" }, StringSplitOptions.None);
 				string[] req = lines[0].Split(' ');
 				if (req.Length < 2) return;
 				int clen = 0;
@@ -256,8 +256,8 @@ namespace LorveLix
 				var body = new byte[clen];
 				// Part of the body can arrive in the same reads as the header; it starts 4 bytes
 				// past the CRLF CRLF index. Bytes beyond Content-Length are ignored.
-				int have = Math.Min(clen, pb.Length - (de + 4));
-				Array.Copy(pb, de + 4, body, 0, have);
+				int have = Math.Min(clen, received.Length - (headEnd + 4));
+				Array.Copy(received, headEnd + 4, body, 0, have);
 				while (have < clen)
 				{
 					int m = s.Read(body, have, clen - have); if (m <= 0) return; have += m;
@@ -447,14 +447,14 @@ namespace LorveLix
 		}
 		public static string MyAddresses()
 		{
-			var sb = new List<string>();
+			var addrs = new List<string>();
 			try
 			{
 				foreach (IPAddress a in Dns.GetHostAddresses(Dns.GetHostName()))
-					if (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)) sb.Add(a.ToString());
+					if (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)) addrs.Add(a.ToString());
 			}
 			catch (Exception) { }
-			return sb.Count == 0 ? "-" : string.Join(", ", sb.ToArray());
+			return addrs.Count == 0 ? "-" : string.Join(", ", addrs.ToArray());
 		}
 		// 상태 JSON에서 섹션별 값만 — {"unit":"03","cycle":{"CF":2.1,...},...}
 		// 값이 문자열이면 따옴표 없이, 숫자는 원형
@@ -521,10 +521,10 @@ namespace LorveLix
 			if (s.Length - i >= 4 && s.Substring(i, 4) == "null") { i += 4; return null; }
 			int st = i;
 			while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '-' || s[i] == '+' || s[i] == '.' || s[i] == 'e' || s[i] == 'E')) i++;
-			double d2;
-			if (st == i || !double.TryParse(s.Substring(st, i - st), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d2))
+			double number;
+			if (st == i || !double.TryParse(s.Substring(st, i - st), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number))
 				throw new FormatException("json value");
-			return d2;
+			return number;
 		}
 		static string Str(string s, ref int i)
 		{
@@ -621,44 +621,44 @@ namespace LorveLix
 			}
 		}
 
-		public string this[int i, int k, int l]
+		public string this[int slot, int row, int column]
 		{
 			get
 			{
 				lock (Gate)
 				{
-					if (i < 0 || i >= slots.Count || k < 0 || l < 0 || l >= Fields) return null;
-					Slot s = slots[i];
+					if (slot < 0 || slot >= slots.Count || row < 0 || column < 0 || column >= Fields) return null;
+					Slot s = slots[slot];
 					if (s == null) return null;
 					// An unloaded slot answers the unit and date columns from its stored values,
 					// so listing does not trigger a load. Any other column loads the rows.
 					if (s.Rows == null)
 					{
-						if (k >= s.Count) return null;
-						if (l == 0) return s.Unit;
-						if (l == 1) return s.Date;
+						if (row >= s.Count) return null;
+						if (column == 0) return s.Unit;
+						if (column == 1) return s.Date;
 					}
 					List<string[]> rows = RowsOf(s);
-					if (k >= rows.Count) return null;
-					string[] f = rows[k];
-					return f == null ? null : f[l];
+					if (row >= rows.Count) return null;
+					string[] f = rows[row];
+					return f == null ? null : f[column];
 				}
 			}
 			set
 			{
 				lock (Gate)
 				{
-					if (i < 0 || k < 0 || l < 0 || l >= Fields) return;
+					if (slot < 0 || row < 0 || column < 0 || column >= Fields) return;
 					// null 값으로는 없는 칸·행을 새로 만들지 않음
-					if (value == null && (i >= slots.Count || slots[i] == null)) return;
-					while (slots.Count <= i) slots.Add(null);
-					Slot s = slots[i];
-					if (s == null) { s = new Slot { Rows = new List<string[]>() }; slots[i] = s; }
+					if (value == null && (slot >= slots.Count || slots[slot] == null)) return;
+					while (slots.Count <= slot) slots.Add(null);
+					Slot s = slots[slot];
+					if (s == null) { s = new Slot { Rows = new List<string[]>() }; slots[slot] = s; }
 					List<string[]> rows = RowsOf(s);
-					if (value == null && (k >= rows.Count || rows[k] == null)) return;
-					while (rows.Count <= k) rows.Add(null);
-					if (rows[k] == null) rows[k] = new string[Fields];
-					rows[k][l] = value;
+					if (value == null && (row >= rows.Count || rows[row] == null)) return;
+					while (rows.Count <= row) rows.Add(null);
+					if (rows[row] == null) rows[row] = new string[Fields];
+					rows[row][column] = value;
 					s.Dirty = true; // 고친 칸은 풀지 않음
 				}
 			}
