@@ -75,20 +75,20 @@ namespace LorveLix
                 string app = "/home/pi/apps/WCMD";
                 // 장비번호는 장비에 잡힌 호기번호가 먼저, 없으면 WCMD.conf의 DeviceNumber,
                 // 그것도 없으면 1이다.
-                int hw = d.Unit;
+                int unit = d.Unit;
                 // Read once and used twice: for the unit number and for the saved settings copy.
                 // Null means the file is missing or unreadable.
                 string conf = ReadRemote(sftp, "/home/pi/.config/ralrovan/WCMD.conf");
-                if (hw <= 0 && conf != null)
+                if (unit <= 0 && conf != null)
                 {
-                    Match hm = Regex.Match(conf, @"(?m)^DeviceNumber=(\d+)\s*$");
+                    Match m = Regex.Match(conf, @"(?m)^DeviceNumber=(\d+)\s*$");
                     int v;
-                    if (hm.Success && int.TryParse(hm.Groups[1].Value, out v)) hw = v;
+                    if (m.Success && int.TryParse(m.Groups[1].Value, out v)) unit = v;
                 }
-                if (hw <= 0) hw = 1;
+                if (unit <= 0) unit = 1;
                 // Only the last two digits are kept, so unit 103 becomes "03" and shares a folder
                 // with unit 3.
-                res.Unit = (hw % 100).ToString("00", CultureInfo.InvariantCulture);
+                res.Unit = (unit % 100).ToString("00", CultureInfo.InvariantCulture);
                 string raw = Path.Combine(CombiRoot, res.Unit, "hmi_raw");
                 {
                     string histDir = Path.Combine(raw, "history");
@@ -122,18 +122,18 @@ namespace LorveLix
                         "dspconnection/connection" };
                     foreach (string g in groups)
                     {
-                        string r = app + "/database/" + g;
-                        if (!sftp.Exists(r)) continue;
+                        string remoteDir = app + "/database/" + g;
+                        if (!sftp.Exists(remoteDir)) continue;
                         // Each remote group keeps its folder layout locally, and Convert reads
                         // product names from product/product_setting.
                         string dir = Path.Combine(settDir, g.Replace('/', Path.DirectorySeparatorChar));
                         Directory.CreateDirectory(dir);
                         // Only .txt files under 1 MiB are taken, and they are fetched again on
                         // every pull.
-                        foreach (SftpFile f in sftp.ListDirectory(r))
+                        foreach (SftpFile f in sftp.ListDirectory(remoteDir))
                             if (f.IsRegularFile && f.Name.EndsWith(".txt") &&
                                 f.Length > 0 && f.Length < 1024 * 1024)
-                                Download(sftp, r + "/" + f.Name, Path.Combine(dir, f.Name));
+                                Download(sftp, remoteDir + "/" + f.Name, Path.Combine(dir, f.Name));
                     }
                 }
                 sftp.Disconnect();
@@ -262,7 +262,7 @@ namespace LorveLix
 
                 var lines = new StringBuilder();
                 var metal = new List<string>();   // 금속 자료 줄(A·B·C)
-                bool machine = false;             // 이 날 금속 사건이 있었는가
+                bool hasMetal = false;            // 이 날 금속 사건이 있었는가
                 Seg seg = null;                   // 금속 진행 중인 선별
                 int count = 0;                    // 이 날 옮긴 이력 줄 수
                 int lastAt = 0;                   // 마지막으로 본 이벤트의 시각(초)
@@ -342,7 +342,7 @@ namespace LorveLix
                     }
                     else if (ev == "M P" || ev == "M F")
                     {
-                        machine = true;
+                        hasMetal = true;
                         // 제품이 바뀌면 지금 선별을 닫고 새로 연다.
                         if (seg != null && seg.No != Math.Max(0, prod))
                             closeSeg(at);
@@ -358,7 +358,7 @@ namespace LorveLix
                     }
                     else if (ev == "M CHECK")
                     {
-                        machine = true;
+                        hasMetal = true;
                         // VALUE의 여섯 비트를 높은 쪽부터 "1;"/"0;"으로 적는다.
                         var bits = new StringBuilder();
                         // Only the low six bits are written, highest first: VALUE 37 (100101)
@@ -386,9 +386,9 @@ namespace LorveLix
                     res.Days++;
                     res.Events += count;
                 }
-                // M P opens a segment without adding a line, so machine can be true while the list
+                // M P opens a segment without adding a line, so hasMetal can be true while the list
                 // is still empty. In that case no metal file is written.
-                if (machine && metal.Count > 0)
+                if (hasMetal && metal.Count > 0)
                 {
                     Directory.CreateDirectory(LogDir);
                     // The name is the last two digits of the year, then month, day, "_", the unit
@@ -429,8 +429,8 @@ namespace LorveLix
                 for (int i = 0; i < lines.Length; i++)
                     newLines[i] = enc.GetString(enc.GetBytes(lines[i]));
                 bool subset = have.Length <= newLines.Length;
-                for (int i2 = 0; subset && i2 < have.Length; i2++)
-                    subset = have[i2] == newLines[i2];
+                for (int i = 0; subset && i < have.Length; i++)
+                    subset = have[i] == newLines[i];
                 // An identical file is left untouched. A stored file that is an exact prefix of
                 // the new lines is replaced by the new lines.
                 if (subset && have.Length == newLines.Length) return false;
