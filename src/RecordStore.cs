@@ -347,14 +347,14 @@ namespace LorveLix
                                 // fileToo=false keeps the files row, so the re-read rows go in
                                 // under the same file_id.
                                 DeleteFileRows(rec.Id, false);
-                                upFile.Bind(1, rec.Size).Bind(2, rec.Mtime).Bind(3, (long)rec.Kind)
-                                      .Bind(4, rec.UnitRaw).Bind(5, (long)rec.UnitNum).Bind(6, (long)rec.EndPart)
-                                      .Bind(7, (long)rec.Id).Run();
+                                upFile.Bind(1, rec.Size).Bind(2, rec.Mtime).Bind(3, rec.Kind)
+                                      .Bind(4, rec.UnitRaw).Bind(5, rec.UnitNum).Bind(6, rec.EndPart)
+                                      .Bind(7, rec.Id).Run();
                             }
                             else
                             {
-                                insFile.Bind(1, rec.Path).Bind(2, rec.Size).Bind(3, rec.Mtime).Bind(4, (long)rec.Kind)
-                                       .Bind(5, rec.UnitRaw).Bind(6, (long)rec.UnitNum).Bind(7, (long)rec.EndPart).Run();
+                                insFile.Bind(1, rec.Path).Bind(2, rec.Size).Bind(3, rec.Mtime).Bind(4, rec.Kind)
+                                       .Bind(5, rec.UnitRaw).Bind(6, rec.UnitNum).Bind(7, rec.EndPart).Run();
                                 try
                                 {
                                     lastId.Step();
@@ -374,7 +374,7 @@ namespace LorveLix
                                 string[] cells = p.Rows[j];
                                 // seq is the row index within the whole file, not within the date,
                                 // so ORDER BY seq returns a date's rows in file order.
-                                insRows.Bind(1, (long)rec.Id).Bind(2, d).Bind(3, (long)j);
+                                insRows.Bind(1, rec.Id).Bind(2, d).Bind(3, j);
                                 for (int c = 0; c < Cells; c++) insRows.Bind(4 + c, cells[c]);
                                 insRows.Run();
 
@@ -390,7 +390,7 @@ namespace LorveLix
                             foreach (string d in dateOrder)
                             {
                                 int[] e = contrib[d];
-                                insContrib.Bind(1, (long)rec.Id).Bind(2, d).Bind(3, (long)e[0]).Bind(4, (long)e[1]).Run();
+                                insContrib.Bind(1, rec.Id).Bind(2, d).Bind(3, e[0]).Bind(4, e[1]).Run();
                             }
 
                             orderedNow[i] = rec;
@@ -682,7 +682,7 @@ namespace LorveLix
                     if (loadStmt == null)
                         loadStmt = db.Prepare("SELECT part,c3,c4,c5,c6,c7,c8,c9,c10,c11,c12,c13 FROM rows" +
                                               " WHERE file_id=? AND date=? ORDER BY seq");
-                    loadStmt.Bind(1, (long)fid).Bind(2, slot.Date);
+                    loadStmt.Bind(1, fid).Bind(2, slot.Date);
                     try
                     {
                         // The buffer is reused for every row. MakeRow copies it into a new array,
@@ -703,13 +703,13 @@ namespace LorveLix
 
         static string[] MakeRow(SlotInfo slot, string[] cells)
         {
-            // 14 = unit and date followed by the Cells stored values: unit, date, part, A, B, R,
-            // G, time, extras.
-            var c = new string[14];
-            c[0] = slot.Unit;
-            c[1] = slot.Date;
-            Array.Copy(cells, 0, c, 2, Cells);
-            return c;
+            // RecordGrid.Fields (14) = unit and date followed by the Cells stored values: unit, date,
+            // part, A, B, R, G, time, extras.
+            var row = new string[RecordGrid.Fields];
+            row[0] = slot.Unit;
+            row[1] = slot.Date;
+            Array.Copy(cells, 0, row, 2, Cells);
+            return row;
         }
 
         // ------------------------------------------------------------------
@@ -768,7 +768,7 @@ namespace LorveLix
                 using (var sr = new StreamReader(fs, Cp949))
                 {
                     var tok = new StringBuilder(64);
-                    string[] cells = new string[6];
+                    string[] extras = new string[6];
                     // part carries over between lines: a line whose first field is not A, B or C
                     // keeps the previous part.
                     int part = 0;
@@ -779,7 +779,7 @@ namespace LorveLix
                         string DataDate=null, A=null, B=null, R=null, G=null, DataTime=null;
                         bool isData = false;
                         int nparts = 0;
-                        int cells2 = 0;
+                        int extraCount = 0;
                         tok.Length = 0;
                         int len = line.Length;
                         for (int i = 0; i < len; i++)
@@ -813,7 +813,7 @@ namespace LorveLix
                                     // with fewer than seven fields is never data.
                                     if (dateOk && DataTime != "00:00") isData = true;
                                 }
-                                else if (nparts <= Cells) cells[cells2++] = s;
+                                else if (nparts <= Cells) extras[extraCount++] = s;
                                 nparts++;
                             }
                             else
@@ -829,7 +829,7 @@ namespace LorveLix
                             row[0] = part.ToString(); row[1] = A; row[2] = B; row[3] = R; row[4] = G;
                             row[5] = DataTime;
                             // Extras the line did not supply stay null.
-                            for (int i = 0; i < cells2; i++) row[6 + i] = cells[i];
+                            for (int i = 0; i < extraCount; i++) row[6 + i] = extras[i];
                             r.Dates.Add(DataDate);
                             r.Rows.Add(row);
                         }
@@ -928,10 +928,10 @@ namespace LorveLix
         {
             // rows and contrib go first. With fileToo=false the files row keeps its id for
             // re-import.
-            using (var a = db.Prepare("DELETE FROM rows WHERE file_id=?")) a.Bind(1, (long)id).Run();
-            using (var b = db.Prepare("DELETE FROM contrib WHERE file_id=?")) b.Bind(1, (long)id).Run();
+            using (var st = db.Prepare("DELETE FROM rows WHERE file_id=?")) st.Bind(1, id).Run();
+            using (var st = db.Prepare("DELETE FROM contrib WHERE file_id=?")) st.Bind(1, id).Run();
             if (fileToo)
-                using (var c = db.Prepare("DELETE FROM files WHERE id=?")) c.Bind(1, (long)id).Run();
+                using (var st = db.Prepare("DELETE FROM files WHERE id=?")) st.Bind(1, id).Run();
         }
 
         void TryRollback()
