@@ -88,10 +88,10 @@ namespace LorveLix {
             // so the corner arcs cannot overlap.
             if (r.Width < 3 || r.Height < 3) { return; }
             using (GraphicsPath path = Theme.RoundedRect(new Rectangle(r.X, r.Y, r.Width - 1, r.Height - 1), Math.Min(radius, Math.Min(r.Width, r.Height) / 2)))
-            using (SolidBrush fill2 = new SolidBrush(fill))
-            using (Pen line2 = new Pen(line)) {
-                g.FillPath(fill2, path);
-                g.DrawPath(line2, path);
+            using (SolidBrush brush = new SolidBrush(fill))
+            using (Pen pen = new Pen(line)) {
+                g.FillPath(brush, path);
+                g.DrawPath(pen, path);
             }
         }
 
@@ -108,7 +108,7 @@ namespace LorveLix {
 
             Box(g, r, winGround, line, 6);
             // 창 제목줄
-            System.Drawing.Drawing2D.GraphicsState state = g.Save();
+            GraphicsState state = g.Save();
             using (GraphicsPath clip = Theme.RoundedRect(new Rectangle(r.X, r.Y, r.Width - 1, r.Height - 1), 6)) {
                 g.SetClip(clip, CombineMode.Intersect);
             }
@@ -119,14 +119,13 @@ namespace LorveLix {
             // 좌우 두 칸
             int inner = 8;
             int top = r.Y + 14 + inner;
-            // Despite its name, this is a height. With r.Y=12 and r.Height=84, top is 34 and the
-            // height is 96-34-8=54.
-            int bottom = r.Bottom - top - inner;
+            // With r.Y=12 and r.Height=84, top is 34 and the height is 96-34-8=54.
+            int height = r.Bottom - top - inner;
             // There are three 8-pixel gaps. The right pane takes whatever is left, so an odd pixel
             // goes to it. With a width of 180, half is 78.
             int half = (r.Width - inner * 3) / 2;
-            Rectangle leftPane = new Rectangle(r.X + inner, top, half, bottom);
-            Rectangle rightPane = new Rectangle(r.X + inner * 2 + half, top, r.Right - (r.X + inner * 2 + half) - inner, bottom);
+            Rectangle leftPane = new Rectangle(r.X + inner, top, half, height);
+            Rectangle rightPane = new Rectangle(r.X + inner * 2 + half, top, r.Right - (r.X + inner * 2 + half) - inner, height);
             Box(g, leftPane, panelFill, line, 5);
             Box(g, rightPane, panelFill, line, 5);
             using (SolidBrush ink = new SolidBrush(textLine))
@@ -168,19 +167,19 @@ namespace LorveLix {
                 for (int k = 0; k < 4; k++) {
                     Box(g, new Rectangle(box.X + k * (w + gap), box.Y, w, h), blue, Theme.Accent, 3);
                 }
-                int y1 = box.Y + h + gap;
+                int lowerY = box.Y + h + gap;
                 int lower = box.Height - h - gap;
                 int leftW = box.Width * 39 / 100;
                 int chartH = lower * 38 / 100;
-                Box(g, new Rectangle(box.X, y1, leftW, chartH), headerCell, outline, 3);
-                Rectangle leftBody = new Rectangle(box.X, y1 + chartH + gap, leftW, lower - chartH - gap);
+                Box(g, new Rectangle(box.X, lowerY, leftW, chartH), headerCell, outline, 3);
+                Rectangle leftBody = new Rectangle(box.X, lowerY + chartH + gap, leftW, lower - chartH - gap);
                 Box(g, leftBody, Theme.Panel, outline, 3);
                 Bars(g, leftBody);
-                int x2 = box.X + leftW + gap;
+                int rightX = box.X + leftW + gap;
                 int rightW = box.Width - leftW - gap;
                 int tabH = Math.Max(7, lower / 7);
-                Box(g, new Rectangle(x2, y1, rightW, tabH), Theme.Panel, outline, 3);
-                Rectangle rightBody = new Rectangle(x2, y1 + tabH + gap, rightW, lower - tabH - gap);
+                Box(g, new Rectangle(rightX, lowerY, rightW, tabH), Theme.Panel, outline, 3);
+                Rectangle rightBody = new Rectangle(rightX, lowerY + tabH + gap, rightW, lower - tabH - gap);
                 Box(g, rightBody, headerCell, outline, 3);
                 // 표 머리줄만 파랑
                 using (Pen head = new Pen(Theme.Accent, 2f)) {
@@ -192,25 +191,25 @@ namespace LorveLix {
             } else {
                 // Tables take 60% of the width, the side column 19%, and the middle column gets
                 // the rest minus two gaps. With a box width of 168 that is 100, 31 and 29.
-                int right = box.Width * 60 / 100;
+                int tableW = box.Width * 60 / 100;
                 int lateralW = box.Width * 19 / 100;
-                int middle = box.Width - right - lateralW - gap * 2;
+                int middle = box.Width - tableW - lateralW - gap * 2;
                 int btnH = Math.Max(7, box.Height / 8);
-                Box(g, new Rectangle(box.X, box.Y, right * 2 / 3, btnH), Theme.Panel, outline, 3);
+                Box(g, new Rectangle(box.X, box.Y, tableW * 2 / 3, btnH), Theme.Panel, outline, 3);
                 int tableY = box.Y + btnH + gap;
                 int tableH = box.Height - btnH - gap;
                 int trendH = (tableH - gap) / 2;
-                Box(g, new Rectangle(box.X, tableY, right, trendH), headerCell, outline, 3);
-                Box(g, new Rectangle(box.X, tableY + trendH + gap, right, tableH - trendH - gap), headerCell, outline, 3);
-                Box(g, new Rectangle(box.X + right + gap, tableY, lateralW, tableH), headerCell, outline, 3);
-                int midX = box.X + right + lateralW + gap * 2;
-                int ch = (middle - gap) / 2;
-                int h2 = Math.Max(8, box.Height / 7);
+                Box(g, new Rectangle(box.X, tableY, tableW, trendH), headerCell, outline, 3);
+                Box(g, new Rectangle(box.X, tableY + trendH + gap, tableW, tableH - trendH - gap), headerCell, outline, 3);
+                Box(g, new Rectangle(box.X + tableW + gap, tableY, lateralW, tableH), headerCell, outline, 3);
+                int midX = box.X + tableW + lateralW + gap * 2;
+                int tileW = (middle - gap) / 2;
+                int tileH = Math.Max(8, box.Height / 7);
                 for (int k = 0; k < 4; k++) {
                     // k%2 picks the column and k/2 picks the row, giving a 2×2 grid.
-                    Box(g, new Rectangle(midX + (k % 2) * (ch + gap), box.Y + (k / 2) * (h2 + gap), ch, h2), blue, Theme.Accent, 3);
+                    Box(g, new Rectangle(midX + (k % 2) * (tileW + gap), box.Y + (k / 2) * (tileH + gap), tileW, tileH), blue, Theme.Accent, 3);
                 }
-                Rectangle bottom = new Rectangle(midX, box.Y + 2 * (h2 + gap), middle, box.Height - 2 * (h2 + gap));
+                Rectangle bottom = new Rectangle(midX, box.Y + 2 * (tileH + gap), middle, box.Height - 2 * (tileH + gap));
                 Box(g, bottom, Theme.Panel, outline, 3);
                 Bars(g, bottom);
             }

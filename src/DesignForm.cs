@@ -46,7 +46,7 @@ namespace LorveLix {
             titleLayout.Location = new Point(20, 198);
             Controls.Add(titleLayout);
 
-            layouts = new ChoiceCard[2];
+            layouts = new ChoiceCard[Design.LayoutCount];
             layouts[0] = new ChoiceCard(ChoiceCard.LayoutRecords, "기록 중심");
             layouts[1] = new ChoiceCard(ChoiceCard.LayoutSummary, "요약 중심");
 

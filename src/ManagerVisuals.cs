@@ -39,8 +39,8 @@ namespace LorveLix
             if (v.Length == 0)
             { Viz.Text(g, Viz.T("기록이 없습니다"), Viz.F(this, 9.75f), ClientRectangle, Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter); return; }
 
-            double a, b; bool below, above;
-            Viz.RobustRange(v, out a, out b, out below, out above);
+            double lo, hi; bool below, above;
+            Viz.RobustRange(v, out lo, out hi, out below, out above);
 
             double sum = 0;
             foreach (double x in v) sum += x;
@@ -48,28 +48,28 @@ namespace LorveLix
 
             // A near-flat sample is widened to 1 g so range never nears zero. For example, all
             // values of 12.0 give 11.5 to 12.5.
-            if (b - a < 0.05) { a -= 0.5; b += 0.5; }
-            double range = b - a;
+            if (hi - lo < 0.05) { lo -= 0.5; hi += 0.5; }
+            double range = hi - lo;
 
             int[,] counts = new int[Bins, 3];
             int peak = 0;
             for (int i = 0; i < v.Length; i++)
             {
-                // Values outside a..b are clamped into the first or last bin, so outliers stay
-                // counted at the edge. For example, with a=10, b=13 and v=11.5, (1.5/3)*30 gives
+                // Values outside lo..hi are clamped into the first or last bin, so outliers stay
+                // counted at the edge. For example, with lo=10, hi=13 and v=11.5, (1.5/3)*30 gives
                 // bin 15, and v=20 goes to bin 29.
-                int b2 = (int)((v[i] - a) / range * Bins);
-                if (b2 >= Bins) b2 = Bins - 1; if (b2 < 0) b2 = 0;
+                int bin = (int)((v[i] - lo) / range * Bins);
+                if (bin >= Bins) bin = Bins - 1; if (bin < 0) bin = 0;
                 // Class codes above 2 count as in-spec. classes must hold at least as many entries
                 // as values.
-                counts[b2, cls[i] <= 2 ? cls[i] : 0]++;
+                counts[bin, cls[i] <= 2 ? cls[i] : 0]++;
             }
             // peak is the tallest stacked bin. It is at least 1 because values is non-empty, so
             // the bar heights below never divide by zero.
             for (int i = 0; i < Bins; i++) peak = Math.Max(peak, counts[i, 0] + counts[i, 1] + counts[i, 2]);
 
             Rectangle grid = new Rectangle(46, 26, Width - 46 - 14, Height - 26 - 26);
-            if (grid.Width < 40 || grid.Height < Bins) return;
+            if (grid.Width < 40 || grid.Height < 30) return;
 
             using (Pen soft = new Pen(Theme.LineSoft))
             using (Pen firm = new Pen(Theme.Line))
@@ -89,22 +89,22 @@ namespace LorveLix
             for (int i = 0; i < Bins; i++)
             {
                 float top = grid.Bottom;
-                for (int c2 = 0; c2 < 3; c2++)
+                for (int c = 0; c < 3; c++)
                 {
-                    if (counts[i, c2] == 0) continue;
+                    if (counts[i, c] == 0) continue;
                     // At least 1.5 px, so a single reading in a bin stays visible next to a tall
                     // peak. Stacks run in-spec, under, then over from the bottom.
-                    float h = Math.Max(1.5f, grid.Height * (counts[i, c2] / (float)peak));
-                    using (SolidBrush br = new SolidBrush(col[c2]))
+                    float h = Math.Max(1.5f, grid.Height * (counts[i, c] / (float)peak));
+                    using (SolidBrush br = new SolidBrush(col[c]))
                         g.FillRectangle(br, grid.Left + i * bw + 1, top - h, Math.Max(1, bw - 2), h);
                     top -= h;
                 }
             }
 
-            // avg includes the outliers, so it can fall outside a..b. The dashed line is then
+            // avg includes the outliers, so it can fall outside lo..hi. The dashed line is then
             // skipped, but the label is still drawn.
-            float ax = grid.Left + (float)((avg - a) / range * grid.Width);
-            if (avg >= a && avg <= b)
+            float ax = grid.Left + (float)((avg - lo) / range * grid.Width);
+            if (avg >= lo && avg <= hi)
                 using (Pen ap = new Pen(Theme.Text, 1.2f))
                 {
                     ap.DashStyle = DashStyle.Dash;
@@ -117,9 +117,9 @@ namespace LorveLix
             Viz.Text(g, am, small, new Rectangle(amx, 4, amw, 18), Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 
             // The ≤ and ≥ prefixes come from the below and above flags that RobustRange returns.
-            string lo = (below ? "≤ " : "") + Viz.G1(a), hi = (above ? "≥ " : "") + Viz.G1(b) + " g";
-            Viz.Text(g, lo, small, new Rectangle(grid.Left, grid.Bottom + 4, 110, 18), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
-            Viz.Text(g, hi, small, new Rectangle(grid.Right - 110, grid.Bottom + 4, 110, 18), Theme.Muted, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+            string loText = (below ? "≤ " : "") + Viz.G1(lo), hiText = (above ? "≥ " : "") + Viz.G1(hi) + " g";
+            Viz.Text(g, loText, small, new Rectangle(grid.Left, grid.Bottom + 4, 110, 18), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+            Viz.Text(g, hiText, small, new Rectangle(grid.Right - 110, grid.Bottom + 4, 110, 18), Theme.Muted, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         }
     }
 
@@ -339,7 +339,7 @@ namespace LorveLix
 
             if (running)
                 using (SolidBrush rg = new SolidBrush(Color.FromArgb(50, state)))
-                    g.FillEllipse(rg, x - 3, y + 2, LostSeconds, LostSeconds);
+                    g.FillEllipse(rg, x - 3, y + 2, 20, 20);
             using (SolidBrush dot = new SolidBrush(state)) g.FillEllipse(dot, x + 1, y + 6, 12, 12);
             Viz.Text(g, Lang.F("기기 {0}", m.Unit), title, new Rectangle(x + 24, y, w - 24, 24), Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 
@@ -393,11 +393,11 @@ namespace LorveLix
                 Rectangle bar = new Rectangle(x + curw, y + 24, w - curw, 10);
                 if (hasRange && over > under && bar.Width > 60)
                 {
-                    double half = over - under;
+                    double span = over - under;
                     // The scale reaches one window width past each limit, so the accepted window
                     // fills the middle third. For example, under 98 and over 102 give a scale of
                     // 94 to 106.
-                    double lo = under - half, hi = over + half;            // under / over sits mid-scale
+                    double lo = under - span, hi = over + span;            // under / over sits mid-scale
                     Func<double, int> px = v =>
                     {
                         double f = (v - lo) / (hi - lo);
@@ -491,12 +491,12 @@ namespace LorveLix
             y += 5;
             string rate = NetSync.JsonValue(m.Json, "weight", "perMinute");
             if (rate != "" && rate != "0" && !lost)
-                Viz.Text(g, Lang.F("분당 {0}개", rate), small, new Rectangle(x, y, w / 2, LostSeconds), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                Viz.Text(g, Lang.F("분당 {0}개", rate), small, new Rectangle(x, y, w / 2, 20), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             // The age is clamped at 0 in case Seen is ahead of the local clock.
             int age = (int)Math.Max(0, (DateTime.Now - m.Seen).TotalSeconds);
             // The relative age is shown only under an hour.
             string last = Viz.T("마지막 수신") + " " + m.Seen.ToString("HH:mm:ss") + (age < 3600 ? "  (" + Lang.F("{0}초 전", age) + ")" : "");
-            Viz.Text(g, last, small, new Rectangle(x + w / 3, y, w - w / 3, LostSeconds), age > LostSeconds ? Viz.Over : Theme.Muted, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+            Viz.Text(g, last, small, new Rectangle(x + w / 3, y, w - w / 3, 20), age > LostSeconds ? Viz.Over : Theme.Muted, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         }
 
         private static int Legend(Graphics g, int x, int y, Color c, string text, Font f, int gap)

@@ -155,10 +155,10 @@ namespace LorveLix
             g.SmoothingMode = SmoothingMode.AntiAlias;
             if (shadow)
             {
-                int[] a = { 26, 16, 8 };
-                for (int i = 0; i < a.Length; i++)
+                int[] alphas = { 26, 16, 8 };
+                for (int i = 0; i < alphas.Length; i++)
                 using (GraphicsPath gp = Theme.RoundedRect(new Rectangle(r.X - i, r.Y - i + i + 1, r.Width - 1 + 2 * i, r.Height - 1 + 2 * i), 10 + i))
-                using (Pen p = new Pen(Color.FromArgb(a[i], Theme.Shadow)))
+                using (Pen p = new Pen(Color.FromArgb(alphas[i], Theme.Shadow)))
                     g.DrawPath(p, gp);
             }
             using (GraphicsPath gp = Theme.RoundedRect(new Rectangle(r.X, r.Y, r.Width - 1, r.Height - 1), 10))
