@@ -93,17 +93,17 @@ namespace LorveLix
 				if (e.Type <= 4)
 				{
 					// Value holds thousandths of a gram: 12345 becomes 12.345 g.
-					double num = (double)e.Value / 1000.0;
+					double grams = e.Value / 1000.0;
 					N++;
-					S += num;
-					S2 += num * num;
-					if (num < Min)
+					S += grams;
+					S2 += grams * grams;
+					if (grams < Min)
 					{
-						Min = num;
+						Min = grams;
 					}
-					if (num > Max)
+					if (grams > Max)
 					{
-						Max = num;
+						Max = grams;
 					}
 				}
 			}
@@ -116,7 +116,7 @@ namespace LorveLix
 					{
 						return 0.0;
 					}
-					return S / (double)N;
+					return S / N;
 				}
 			}
 
@@ -132,12 +132,12 @@ namespace LorveLix
 					// Population deviation from the running sums, sqrt(S2/N - mean²). Rounding can
 					// push the difference slightly below zero, hence the clamp. Values 10 and 12
 					// give 122 - 121 = 1, so Sd is 1.
-					return Math.Sqrt(Math.Max(0.0, S2 / (double)N - mean * mean));
+					return Math.Sqrt(Math.Max(0.0, S2 / N - mean * mean));
 				}
 			}
 		}
 
-		private const int M = 24;
+		private const int Edge = 24;
 
 		private const int Gap = 12;
 
@@ -286,20 +286,19 @@ namespace LorveLix
 			cardPanel.Location = new Point(x, y);
 			cardPanel.Size = new Size(w, h);
 			cardPanel.HeaderHeight = 40;
-			Theme.CardPanel cardPanel2 = cardPanel;
 			Label label = new Label();
 			label.Text = title;
 			label.Tag = "cardtitle";
 			label.AutoSize = true;
 			label.Location = new Point(14, 9);
-			cardPanel2.Controls.Add(label);
+			cardPanel.Controls.Add(label);
 			side = new InfoText();
 			side.Align = ContentAlignment.MiddleRight;
 			side.Location = new Point(w / 2, 8);
 			side.Size = new Size(w - w / 2 - 14, 24);
-			cardPanel2.Controls.Add(side);
-			Controls.Add(cardPanel2);
-			return cardPanel2;
+			cardPanel.Controls.Add(side);
+			Controls.Add(cardPanel);
+			return cardPanel;
 		}
 
 		private DataGridView Grid(Theme.CardPanel card, params string[] columns)
@@ -409,23 +408,23 @@ namespace LorveLix
 			kpi.Location = new Point(23, 58);
 			kpi.Size = new Size(width - 48 + 2, 78);
 			Controls.Add(kpi);
-			int num = 148;
-			int num2 = height - 16;
-			int num3 = 900;
-			int num4 = 24 + num3 + 12;
-			int num5 = width - 24 - num4;
-			int num6 = 236;
-			int num7 = num + num6 + 12;
-			cardSum = Card("제품별 집계", 24, num, num3, num6, out textRange);
+			int top = 148;
+			int bottom = height - 16;
+			int leftWidth = 900;
+			int rightX = Edge + leftWidth + Gap;
+			int rightWidth = width - Edge - rightX;
+			int upperHeight = 236;
+			int lowerTop = top + upperHeight + Gap;
+			cardSum = Card("제품별 집계", Edge, top, leftWidth, upperHeight, out textRange);
 			gridSum = Grid(cardSum, "제품", "판정 비율", "전체", "정상", "미달", "초과", "기타", "금속 검출", "평균(g)", "최소(g)", "최대(g)", "표준편차(g)");
-			int[] array = new int[12]
+			int[] weights = new int[12]
 			{
 				170, 126, 60, 96, 66, 62, 60, 92, 80, 80,
 				80, 104
 			};
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < weights.Length; i++)
 			{
-				gridSum.Columns[i].FillWeight = array[i];
+				gridSum.Columns[i].FillWeight = weights[i];
 			}
 			gridSum.CellPainting += PaintRatio;
 			gridSum.SelectionChanged += delegate
@@ -435,23 +434,23 @@ namespace LorveLix
 					ApplySelection();
 				}
 			};
-			cardDetail = Card("판정 목록", 24, num7, num3, num2 - num7, out var side);
+			cardDetail = Card("판정 목록", Edge, lowerTop, leftWidth, bottom - lowerTop, out var side);
 			side.Visible = false;
 			gridDetail = Grid(cardDetail, "날짜", "시각", "제품", "판정", "값");
 			gridDetail.Columns[2].FillWeight = 200f;
 			gridDetail.VirtualMode = true;
 			gridDetail.CellValueNeeded += DetailValue;
 			gridDetail.CellFormatting += DetailFormat;
-			cardHist = Card("중량 분포", num4, num, num5, num6, out textProduct);
+			cardHist = Card("중량 분포", rightX, top, rightWidth, upperHeight, out textProduct);
 			hist = new HistogramPanel();
 			hist.Location = new Point(6, 46);
-			hist.Size = new Size(num5 - 12, num6 - 52);
+			hist.Size = new Size(rightWidth - 12, upperHeight - 52);
 			cardHist.Controls.Add(hist);
-			cardTrend = Card("중량 추이", num4, num7, num5, num2 - num7, out side);
+			cardTrend = Card("중량 추이", rightX, lowerTop, rightWidth, bottom - lowerTop, out side);
 			side.Visible = false;
 			trend = new TrendPanel();
 			trend.Location = new Point(6, 46);
-			trend.Size = new Size(num5 - 12, cardTrend.Height - 52);
+			trend.Size = new Size(rightWidth - 12, cardTrend.Height - 52);
 			cardTrend.Controls.Add(trend);
 			ShowKpi(null);
 			Arrange();
@@ -463,25 +462,25 @@ namespace LorveLix
 			{
 				return;
 			}
-			int num = Math.Max(Width, 1200);
+			int width = Math.Max(Width, 1200);
 			int height = Math.Max(Height, 600);
-			kpi.SetBounds(23, 58, num - 48 + 2, 78);
-			int num2 = 148;
-			int num3 = height - 16;
+			kpi.SetBounds(23, 58, width - 48 + 2, 78);
+			int top = 148;
+			int bottom = height - 16;
 			// The left column takes 900/1440 of the width between margins. At width 1500 that is
 			// (1500-60)*900/1440 = 900. The upper card row takes 236/537 of the height left, at
 			// least 200. Sizes below 1200 by 600 lay out as if at those sizes.
-			int num4 = (num - 48 - 12) * 900 / 1440;
-			int num5 = 24 + num4 + 12;
-			int num6 = num - 24 - num5;
-			int num7 = Math.Max(200, (num3 - num2 - 12) * 236 / 537);
-			int y = num2 + num7 + 12;
-			PutCard(cardSum, gridSum, textRange, 24, num2, num4, num7);
-			PutCard(cardDetail, gridDetail, null, 24, y, num4, num3 - y);
-			PutCard(cardHist, null, textProduct, num5, num2, num6, num7);
-			hist.SetBounds(6, 46, num6 - 12, num7 - 52);
-			PutCard(cardTrend, null, null, num5, y, num6, num3 - y);
-			trend.SetBounds(6, 46, num6 - 12, cardTrend.Height - 52);
+			int leftWidth = (width - 48 - Gap) * 900 / 1440;
+			int rightX = Edge + leftWidth + Gap;
+			int rightWidth = width - Edge - rightX;
+			int upperHeight = Math.Max(200, (bottom - top - Gap) * 236 / 537);
+			int y = top + upperHeight + Gap;
+			PutCard(cardSum, gridSum, textRange, Edge, top, leftWidth, upperHeight);
+			PutCard(cardDetail, gridDetail, null, Edge, y, leftWidth, bottom - y);
+			PutCard(cardHist, null, textProduct, rightX, top, rightWidth, upperHeight);
+			hist.SetBounds(6, 46, rightWidth - 12, upperHeight - 52);
+			PutCard(cardTrend, null, null, rightX, y, rightWidth, bottom - y);
+			trend.SetBounds(6, 46, rightWidth - 12, cardTrend.Height - 52);
 			Reflow();
 			Invalidate(invalidateChildren: true);
 		}
@@ -521,31 +520,31 @@ namespace LorveLix
 				return;
 			}
 			int top = 14;
-			int num = 24;
-			labelUnit.Location = new Point(num, top + 6);
-			num += labelUnit.PreferredWidth + 8;
-			comboUnit.Location = new Point(num, top + 2);
-			num += comboUnit.Width + 20;
-			dateFrom.Location = new Point(num, top + 2);
-			num += dateFrom.Width + 6;
-			labelTilde.Location = new Point(num, top + 6);
-			num += labelTilde.PreferredWidth + 6;
-			dateTo.Location = new Point(num, top + 2);
-			num += dateTo.Width + 14;
-			Button[] array = new Button[6] { buttonDay, button7, button30, buttonToday, buttonQuery, buttonCsv };
-			foreach (Button button in array)
+			int x = Edge;
+			labelUnit.Location = new Point(x, top + 6);
+			x += labelUnit.PreferredWidth + 8;
+			comboUnit.Location = new Point(x, top + 2);
+			x += comboUnit.Width + 20;
+			dateFrom.Location = new Point(x, top + 2);
+			x += dateFrom.Width + 6;
+			labelTilde.Location = new Point(x, top + 6);
+			x += labelTilde.PreferredWidth + 6;
+			dateTo.Location = new Point(x, top + 2);
+			x += dateTo.Width + 14;
+			Button[] buttons = new Button[6] { buttonDay, button7, button30, buttonToday, buttonQuery, buttonCsv };
+			foreach (Button button in buttons)
 			{
 				// Buttons fit their text plus 26 px, at least 72. Wider gaps after the 30-day and
 				// Today buttons split them into groups.
-				int num2 = Math.Max(72, TextRenderer.MeasureText(button.Text, button.Font).Width + 26);
-				button.Size = new Size(num2, 32);
-				button.Location = new Point(num, top);
-				num += num2 + ((button == button30 || button == buttonToday) ? 20 : 8);
+				int buttonWidth = Math.Max(72, TextRenderer.MeasureText(button.Text, button.Font).Width + 26);
+				button.Size = new Size(buttonWidth, 32);
+				button.Location = new Point(x, top);
+				x += buttonWidth + ((button == button30 || button == buttonToday) ? 20 : 8);
 			}
-			int num3 = Width - 24 - num - 8;
+			int room = Width - Edge - x - 8;
 			// The count text is hidden when 60 px or less remain.
-			textCount.Visible = num3 > 60;
-			textCount.SetBounds(num + 8, top + 2, Math.Max(0, num3), 28);
+			textCount.Visible = room > 60;
+			textCount.SetBounds(x + 8, top + 2, Math.Max(0, room), 28);
 		}
 
 		public void Relang()
@@ -611,11 +610,11 @@ namespace LorveLix
 			busy = true;
 			try
 			{
-				string text = comboUnit.Text;
+				string previous = comboUnit.Text;
 				// Local folders and network machines are merged; dictionary keys drop duplicates
 				// and sort ordinally. The previous unit stays selected, or the first one when it
 				// is gone (IndexOf -1 becomes 0).
-				SortedDictionary<string, bool> sortedDictionary = new SortedDictionary<string, bool>(StringComparer.Ordinal);
+				SortedDictionary<string, bool> units = new SortedDictionary<string, bool>(StringComparer.Ordinal);
 				try
 				{
 					if (Directory.Exists("C:\\Ralrovan\\Combi"))
@@ -623,26 +622,25 @@ namespace LorveLix
 						string[] directories = Directory.GetDirectories("C:\\Ralrovan\\Combi");
 						foreach (string path in directories)
 						{
-							sortedDictionary[Path.GetFileName(path)] = true;
+							units[Path.GetFileName(path)] = true;
 						}
 					}
 				}
 				catch (Exception)
 				{
 				}
-				List<NetSync.Machine> list = NetSync.Machines();
-				foreach (NetSync.Machine item in list)
+				foreach (NetSync.Machine machine in NetSync.Machines())
 				{
-					sortedDictionary[item.Unit] = true;
+					units[machine.Unit] = true;
 				}
 				comboUnit.Items.Clear();
-				foreach (string current in sortedDictionary.Keys)
+				foreach (string unit in units.Keys)
 				{
-					comboUnit.Items.Add(current);
+					comboUnit.Items.Add(unit);
 				}
 				if (comboUnit.Items.Count > 0)
 				{
-					comboUnit.SelectedIndex = Math.Max(0, comboUnit.Items.IndexOf(text));
+					comboUnit.SelectedIndex = Math.Max(0, comboUnit.Items.IndexOf(previous));
 				}
 			}
 			finally
@@ -663,21 +661,21 @@ namespace LorveLix
 			{
 				return;
 			}
-			DateTime dateTime = DateTime.MinValue;
+			DateTime latest = DateTime.MinValue;
 			try
 			{
-				string path = EventsDir(unit);
-				if (Directory.Exists(path))
+				string dir = EventsDir(unit);
+				if (Directory.Exists(dir))
 				{
-					string[] files = Directory.GetFiles(path, "*.csv");
-					foreach (string path2 in files)
+					string[] files = Directory.GetFiles(dir, "*.csv");
+					foreach (string file in files)
 					{
-						DateTime result;
+						DateTime day;
 						// Only file names in yyyy-MM-dd form count, and dates after today are
 						// ignored. With none found the range falls back to today.
-						if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(path2), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result) && result > dateTime && result <= DateTime.Today)
+						if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(file), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day) && day > latest && day <= DateTime.Today)
 						{
-							dateTime = result;
+							latest = day;
 						}
 					}
 				}
@@ -685,15 +683,15 @@ namespace LorveLix
 			catch (Exception)
 			{
 			}
-			if (dateTime == DateTime.MinValue)
+			if (latest == DateTime.MinValue)
 			{
-				dateTime = DateTime.Today;
+				latest = DateTime.Today;
 			}
 			busy = true;
 			try
 			{
-				dateFrom.Value = dateTime;
-				dateTo.Value = dateTime;
+				dateFrom.Value = latest;
+				dateTo.Value = latest;
 			}
 			finally
 			{
@@ -723,12 +721,12 @@ namespace LorveLix
 		{
 			// Keeps the current span length and moves it to end today; a reversed range becomes 0
 			// days.
-			int num = Math.Max(0, (int)(dateTo.Value.Date - dateFrom.Value.Date).TotalDays);
+			int spanDays = Math.Max(0, (int)(dateTo.Value.Date - dateFrom.Value.Date).TotalDays);
 			busy = true;
 			try
 			{
 				dateTo.Value = DateTime.Today;
-				dateFrom.Value = DateTime.Today.AddDays(-num);
+				dateFrom.Value = DateTime.Today.AddDays(-spanDays);
 			}
 			finally
 			{
@@ -754,22 +752,22 @@ namespace LorveLix
 
 		private void Query()
 		{
-			string text = (loaded && sums.Count > 0) ? SelectedKey() : null;
-			bool flag = sums.Count > 0 && gridSum.CurrentCell != null && gridSum.CurrentCell.RowIndex < sums.Count && sums[gridSum.CurrentCell.RowIndex].All;
+			string key = (loaded && sums.Count > 0) ? SelectedKey() : null;
+			bool totalSelected = sums.Count > 0 && gridSum.CurrentCell != null && gridSum.CurrentCell.RowIndex < sums.Count && sums[gridSum.CurrentCell.RowIndex].All;
 			seenEvents = NetSync.EventChanges;
-			List<Ev> list = new List<Ev>();
+			List<Ev> parsed = new List<Ev>();
 			string unit = comboUnit.Text;
-			DateTime date = dateFrom.Value.Date;
-			DateTime date2 = dateTo.Value.Date;
+			DateTime start = dateFrom.Value.Date;
+			DateTime end = dateTo.Value.Date;
 			// An empty unit, a reversed range or one longer than 366 days loads nothing, leaving
 			// every view empty.
-			if (unit != "" && date <= date2 && (date2 - date).TotalDays <= 366.0)
+			if (unit != "" && start <= end && (end - start).TotalDays <= 366.0)
 			{
-				string path = EventsDir(unit);
-				for (DateTime dateTime = date; dateTime <= date2; dateTime = dateTime.AddDays(1.0))
+				string dir = EventsDir(unit);
+				for (DateTime day = start; day <= end; day = day.AddDays(1.0))
 				{
-					string path2 = Path.Combine(path, dateTime.ToString("yyyy-MM-dd") + ".csv");
-					if (!File.Exists(path2))
+					string file = Path.Combine(dir, day.ToString("yyyy-MM-dd") + ".csv");
+					if (!File.Exists(file))
 					{
 						continue;
 					}
@@ -778,29 +776,29 @@ namespace LorveLix
 					// and the other days still load.
 					try
 					{
-						using FileStream stream = new FileStream(path2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+						using FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 						using StreamReader streamReader = new StreamReader(stream, Encoding.UTF8);
-						string text2;
-						while ((text2 = streamReader.ReadLine()) != null)
+						string line;
+						while ((line = streamReader.ReadLine()) != null)
 						{
 							// Fields are time;type;value;two product parts;optional "D". Lines
 							// that don't parse, or whose type is neither weight nor metal, are
 							// dropped.
-							string[] array = text2.Split(';');
-							int result;
-							int result2;
-							TimeSpan result3;
-							if (array.Length >= 5 && int.TryParse(array[1], out result) && int.TryParse(array[2], out result2) && TimeSpan.TryParse(array[0], out result3) && (IsWeight(result) || IsMetal(result)))
+							string[] fields = line.Split(';');
+							int type;
+							int value;
+							TimeSpan time;
+							if (fields.Length >= 5 && int.TryParse(fields[1], out type) && int.TryParse(fields[2], out value) && TimeSpan.TryParse(fields[0], out time) && (IsWeight(type) || IsMetal(type)))
 							{
 								// Product joins fields 3 and 4, trimmed. The "D" flag counts only
 								// on metal types.
-								list.Add(new Ev
+								parsed.Add(new Ev
 								{
-									T = dateTime + result3,
-									Type = result,
-									Value = result2,
-									Product = (array[3] + " " + array[4]).Trim(),
-									Deox = (array.Length > 5 && array[5] == "D" && IsMetal(result))
+									T = day + time,
+									Type = type,
+									Value = value,
+									Product = (fields[3] + " " + fields[4]).Trim(),
+									Deox = (fields.Length > 5 && fields[5] == "D" && IsMetal(type))
 								});
 							}
 						}
@@ -810,81 +808,81 @@ namespace LorveLix
 					}
 				}
 			}
-			events = list;
-			textRange.Value = ((date == date2) ? date.ToString("yyyy-MM-dd") : (date.ToString("yyyy-MM-dd") + " ~ " + date2.ToString("yyyy-MM-dd")));
-			textCount.Value = ((list.Count == 0) ? T("기록이 없습니다") : "");
-			FillSums(flag ? "\u0001" : text);
+			events = parsed;
+			textRange.Value = ((start == end) ? start.ToString("yyyy-MM-dd") : (start.ToString("yyyy-MM-dd") + " ~ " + end.ToString("yyyy-MM-dd")));
+			textCount.Value = ((parsed.Count == 0) ? T("기록이 없습니다") : "");
+			FillSums(totalSelected ? "\u0001" : key);
 		}
 
 		private void FillSums(string select)
 		{
-			Dictionary<string, Sum> dictionary = new Dictionary<string, Sum>();
-			List<Sum> list = new List<Sum>();
-			Sum sum = new Sum();
-			sum.Product = T("합계");
-			sum.All = true;
-			foreach (Ev @event in events)
+			Dictionary<string, Sum> byProduct = new Dictionary<string, Sum>();
+			List<Sum> rows = new List<Sum>();
+			Sum total = new Sum();
+			total.Product = T("합계");
+			total.All = true;
+			foreach (Ev ev in events)
 			{
-				if (!dictionary.TryGetValue(@event.Product, out var value))
+				if (!byProduct.TryGetValue(ev.Product, out var sum))
 				{
-					value = new Sum();
-					value.Product = @event.Product;
-					dictionary[@event.Product] = value;
-					list.Add(value);
+					sum = new Sum();
+					sum.Product = ev.Product;
+					byProduct[ev.Product] = sum;
+					rows.Add(sum);
 				}
-				value.Add(@event);
-				sum.Add(@event);
+				sum.Add(ev);
+				total.Add(ev);
 			}
 			// A total row is added only for two or more products; with one product its own row
 			// already holds the totals.
-			if (list.Count > 1)
+			if (rows.Count > 1)
 			{
-				list.Add(sum);
+				rows.Add(total);
 			}
-			sums = list;
+			sums = rows;
 			// The column 7 caption follows the metal/deox mix, and its width grows for the longer
 			// combined caption. Both are assigned only on change.
-			string text = MetalCaption(sum);
-			if (gridSum.Columns[7].HeaderText != text)
+			string caption = MetalCaption(total);
+			if (gridSum.Columns[MetalColumn].HeaderText != caption)
 			{
-				gridSum.Columns[7].HeaderText = text;
+				gridSum.Columns[MetalColumn].HeaderText = caption;
 			}
-			float num = ((sum.Deox == 0) ? 92 : ((sum.Deox < sum.Metal) ? 225 : 132));
-			if (gridSum.Columns[7].FillWeight != num)
+			float fillWeight = ((total.Deox == 0) ? 92 : ((total.Deox < total.Metal) ? 225 : 132));
+			if (gridSum.Columns[MetalColumn].FillWeight != fillWeight)
 			{
-				gridSum.Columns[7].FillWeight = num;
+				gridSum.Columns[MetalColumn].FillWeight = fillWeight;
 			}
 			busy = true;
 			try
 			{
 				gridSum.Rows.Clear();
-				foreach (Sum item in list)
+				foreach (Sum row in rows)
 				{
-					gridSum.Rows.Add(SumRow(item, forGrid: true));
+					gridSum.Rows.Add(SumRow(row, forGrid: true));
 				}
 				// Falls back to row 0 when the marker or product isn't found, e.g. when the
 				// product is absent from the new range.
-				int num2 = 0;
-				for (int i = 0; i < list.Count; i++)
+				int selected = 0;
+				for (int i = 0; i < rows.Count; i++)
 				{
-					if (select == "\u0001" && list[i].All)
+					if (select == "\u0001" && rows[i].All)
 					{
-						num2 = i;
+						selected = i;
 						break;
 					}
-					if (select != null && !list[i].All && list[i].Product == select)
+					if (select != null && !rows[i].All && rows[i].Product == select)
 					{
-						num2 = i;
+						selected = i;
 						break;
 					}
 				}
-				if (list.Count > 0)
+				if (rows.Count > 0)
 				{
 					try
 					{
 						gridSum.ClearSelection();
-						gridSum.CurrentCell = gridSum.Rows[num2].Cells[0];
-						gridSum.Rows[num2].Selected = true;
+						gridSum.CurrentCell = gridSum.Rows[selected].Cells[0];
+						gridSum.Rows[selected].Selected = true;
 					}
 					catch (Exception)
 					{
@@ -907,56 +905,56 @@ namespace LorveLix
 			}
 			// The total row, no selection, or a single product shows every event; otherwise only
 			// events of the selected product.
-			List<Ev> list = ((sum == null || sum.All || sums.Count <= 1) ? events : new List<Ev>());
-			if (list != events)
+			List<Ev> shown = ((sum == null || sum.All || sums.Count <= 1) ? events : new List<Ev>());
+			if (shown != events)
 			{
-				foreach (Ev @event in events)
+				foreach (Ev ev in events)
 				{
-					if (@event.Product == sum.Product)
+					if (ev.Product == sum.Product)
 					{
-						list.Add(@event);
+						shown.Add(ev);
 					}
 				}
 			}
-			view = list;
+			view = shown;
 			// Resetting to 0 first makes the virtual-mode grid request every cell again even when
 			// the count is unchanged.
 			gridDetail.RowCount = 0;
-			gridDetail.RowCount = list.Count;
-			if (list.Count > 0)
+			gridDetail.RowCount = shown.Count;
+			if (shown.Count > 0)
 			{
 				try
 				{
 					// Scrolls to the last row, the last line read.
-					gridDetail.FirstDisplayedScrollingRowIndex = list.Count - 1;
+					gridDetail.FirstDisplayedScrollingRowIndex = shown.Count - 1;
 				}
 				catch (Exception)
 				{
 				}
 			}
-			List<double> list2 = new List<double>();
-			List<byte> list3 = new List<byte>();
-			DateTime t = DateTime.MinValue;
-			DateTime t2 = DateTime.MinValue;
-			foreach (Ev item in list)
+			List<double> gramList = new List<double>();
+			List<byte> levelList = new List<byte>();
+			DateTime first = DateTime.MinValue;
+			DateTime last = DateTime.MinValue;
+			foreach (Ev ev in shown)
 			{
 				// Histogram and trend take weight types 0 to 4 only; level 1 marks under, 2 over,
 				// 0 the rest. The first and last of these times label the trend.
-				if (item.Type <= 4 && item.Type >= 0)
+				if (ev.Type <= 4 && ev.Type >= 0)
 				{
-					list2.Add((double)item.Value / 1000.0);
-					list3.Add((byte)((item.Type == 3) ? 1 : ((item.Type == 4) ? 2 : 0)));
-					if (t == DateTime.MinValue)
+					gramList.Add(ev.Value / 1000.0);
+					levelList.Add((byte)((ev.Type == 3) ? 1 : ((ev.Type == 4) ? 2 : 0)));
+					if (first == DateTime.MinValue)
 					{
-						t = item.T;
+						first = ev.T;
 					}
-					t2 = item.T;
+					last = ev.T;
 				}
 			}
-			double[] array = list2.ToArray();
-			byte[] levels = list3.ToArray();
-			hist.SetData(array, levels);
-			trend.SetData(array, levels, (array.Length == 0) ? "" : t.ToString("MM-dd HH:mm"), (array.Length == 0) ? "" : t2.ToString("MM-dd HH:mm"));
+			double[] grams = gramList.ToArray();
+			byte[] levels = levelList.ToArray();
+			hist.SetData(grams, levels);
+			trend.SetData(grams, levels, (grams.Length == 0) ? "" : first.ToString("MM-dd HH:mm"), (grams.Length == 0) ? "" : last.ToString("MM-dd HH:mm"));
 			textProduct.Value = ((sum == null) ? "" : sum.Product);
 			ShowKpi(sum);
 		}
@@ -970,7 +968,7 @@ namespace LorveLix
 			{
 				return "";
 			}
-			return ((double)part * 100.0 / (double)total).ToString("0.0", CultureInfo.InvariantCulture) + " %";
+			return (part * 100.0 / total).ToString("0.0", CultureInfo.InvariantCulture) + " %";
 		}
 
 		/// <summary>
@@ -983,12 +981,12 @@ namespace LorveLix
 			{
 				s = new Sum();
 			}
-			bool flag = s.N > 0;
-			KpiStrip.Item obj = new KpiStrip.Item("평균 중량", flag ? (Viz.G2(s.Mean) + " g") : "-", flag ? ("σ " + Viz.G2(s.Sd) + "   " + Viz.G1(s.Min) + " ~ " + Viz.G1(s.Max)) : "", Theme.Accent)
+			bool hasData = s.N > 0;
+			KpiStrip.Item meanItem = new KpiStrip.Item("평균 중량", hasData ? (Viz.G2(s.Mean) + " g") : "-", hasData ? ("σ " + Viz.G2(s.Sd) + "   " + Viz.G1(s.Min) + " ~ " + Viz.G1(s.Max)) : "", Theme.Accent)
 			{
 				Weight = 19
 			};
-			kpi.Set(new KpiStrip.Item("전체", Viz.N0(s.Total), "", Theme.Text), new KpiStrip.Item("정상", Viz.N0(s.Ok), Pct(s.Ok, s.Total), Viz.Ok), new KpiStrip.Item("미달", Viz.N0(s.Under), Pct(s.Under, s.Total), Viz.Under), new KpiStrip.Item("초과", Viz.N0(s.Over), Pct(s.Over, s.Total), Viz.Over), new KpiStrip.Item("기타", Viz.N0(s.Etc), "", Viz.Etc), new KpiStrip.Item(MetalCaption(s), Viz.N0(s.Metal), "", Viz.Metal), obj);
+			kpi.Set(new KpiStrip.Item("전체", Viz.N0(s.Total), "", Theme.Text), new KpiStrip.Item("정상", Viz.N0(s.Ok), Pct(s.Ok, s.Total), Viz.Ok), new KpiStrip.Item("미달", Viz.N0(s.Under), Pct(s.Under, s.Total), Viz.Under), new KpiStrip.Item("초과", Viz.N0(s.Over), Pct(s.Over, s.Total), Viz.Over), new KpiStrip.Item("기타", Viz.N0(s.Etc), "", Viz.Etc), new KpiStrip.Item(MetalCaption(s), Viz.N0(s.Metal), "", Viz.Metal), meanItem);
 		}
 
 		/// <summary>
@@ -997,29 +995,29 @@ namespace LorveLix
 		/// </summary>
 		private static object[] SumRow(Sum s, bool forGrid)
 		{
-			bool flag = s.N > 0;
-			List<object> list = new List<object>();
-			list.Add(s.Product);
+			bool hasData = s.N > 0;
+			List<object> cells = new List<object>();
+			cells.Add(s.Product);
 			if (forGrid)
 			{
-				list.Add("");
+				cells.Add("");
 			}
-			list.Add(s.Total);
-			list.Add(s.Ok);
-			list.Add(s.Under);
-			list.Add(s.Over);
-			list.Add(s.Etc);
-			list.Add(s.Metal);
-			list.Add(flag ? Viz.G1(s.Mean) : "");
-			list.Add(flag ? Viz.G1(s.Min) : "");
-			list.Add(flag ? Viz.G1(s.Max) : "");
-			list.Add(flag ? Viz.G2(s.Sd) : "");
-			return list.ToArray();
+			cells.Add(s.Total);
+			cells.Add(s.Ok);
+			cells.Add(s.Under);
+			cells.Add(s.Over);
+			cells.Add(s.Etc);
+			cells.Add(s.Metal);
+			cells.Add(hasData ? Viz.G1(s.Mean) : "");
+			cells.Add(hasData ? Viz.G1(s.Min) : "");
+			cells.Add(hasData ? Viz.G1(s.Max) : "");
+			cells.Add(hasData ? Viz.G2(s.Sd) : "");
+			return cells.ToArray();
 		}
 
 		private void PaintRatio(object sender, DataGridViewCellPaintingEventArgs e)
 		{
-			if (e.ColumnIndex == 1 && e.RowIndex >= 0 && e.RowIndex < sums.Count)
+			if (e.ColumnIndex == RatioColumn && e.RowIndex >= 0 && e.RowIndex < sums.Count)
 			{
 				// Only background, border and selection are painted before the bar; Handled stops
 				// the default painting. Metal counts are not part of the bar.
@@ -1077,7 +1075,7 @@ namespace LorveLix
 				// Metal values are shown in mV, weights in grams to two decimals.
 				return e.Value.ToString(CultureInfo.InvariantCulture) + " mV";
 			}
-			return ((double)e.Value / 1000.0).ToString("0.00", CultureInfo.InvariantCulture) + " g";
+			return (e.Value / 1000.0).ToString("0.00", CultureInfo.InvariantCulture) + " g";
 		}
 
 		private void DetailValue(object sender, DataGridViewCellValueEventArgs e)
@@ -1113,30 +1111,31 @@ namespace LorveLix
 			{
 				// The selection color matches, so the judgement color stays visible on selected
 				// rows.
-				Color color = (e.CellStyle.ForeColor = JudgeColor(view[e.RowIndex].Type));
+				Color color = JudgeColor(view[e.RowIndex].Type);
+				e.CellStyle.ForeColor = color;
 				e.CellStyle.SelectionForeColor = color;
 			}
 		}
 
 		private static string Csv(object v)
 		{
-			string text = Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
+			string field = Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
 			// Quotes a field holding a comma, quote or newline and doubles its quotes: a"b becomes
 			// "a""b".
-			if (text.IndexOfAny(new char[3] { ',', '"', '\n' }) < 0)
+			if (field.IndexOfAny(new char[3] { ',', '"', '\n' }) < 0)
 			{
-				return text;
+				return field;
 			}
-			return "\"" + text.Replace("\"", "\"\"") + "\"";
+			return "\"" + field.Replace("\"", "\"\"") + "\"";
 		}
 
 		private void SaveCsv()
 		{
 			Form form = FindForm();
-			object caption = ((form != null) ? form.Text : "");
+			string caption = ((form != null) ? form.Text : "");
 			if (events.Count == 0)
 			{
-				MessageBox.Show(form, T("기록이 없습니다"), (string)caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+				MessageBox.Show(form, T("기록이 없습니다"), caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				return;
 			}
 			using SaveFileDialog saveFileDialog = new SaveFileDialog();
@@ -1151,47 +1150,46 @@ namespace LorveLix
 			try
 			{
 				using StreamWriter streamWriter = new StreamWriter(saveFileDialog.FileName, append: false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
-				List<string> list = new List<string>();
+				List<string> headers = new List<string>();
 				for (int i = 0; i < gridSum.Columns.Count; i++)
 				{
-					if (i != 1)
+					if (i != RatioColumn)
 					{
-						list.Add(Csv(gridSum.Columns[i].HeaderText.Replace("\n", " ")));
+						headers.Add(Csv(gridSum.Columns[i].HeaderText.Replace("\n", " ")));
 					}
 				}
-				streamWriter.WriteLine(string.Join(",", list.ToArray()));
+				streamWriter.WriteLine(string.Join(",", headers.ToArray()));
 				foreach (Sum sum in sums)
 				{
-					List<string> list2 = new List<string>();
-					object[] array = SumRow(sum, forGrid: false);
-					foreach (object v in array)
+					List<string> cells = new List<string>();
+					foreach (object v in SumRow(sum, forGrid: false))
 					{
-						list2.Add(Csv(v));
+						cells.Add(Csv(v));
 					}
-					streamWriter.WriteLine(string.Join(",", list2.ToArray()));
+					streamWriter.WriteLine(string.Join(",", cells.ToArray()));
 				}
 				streamWriter.WriteLine();
-				list.Clear();
+				headers.Clear();
 				foreach (DataGridViewColumn column in gridDetail.Columns)
 				{
-					list.Add(Csv(column.HeaderText.Replace("\n", " ")));
+					headers.Add(Csv(column.HeaderText.Replace("\n", " ")));
 				}
-				streamWriter.WriteLine(string.Join(",", list.ToArray()));
-				foreach (Ev @event in events)
+				streamWriter.WriteLine(string.Join(",", headers.ToArray()));
+				foreach (Ev ev in events)
 				{
 					streamWriter.WriteLine(string.Join(",", new string[5]
 					{
-						@event.T.ToString("yyyy-MM-dd"),
-						@event.T.ToString("HH:mm:ss"),
-						Csv(@event.Product),
-						Csv(Judge(@event)),
-						Csv(ValueText(@event))
+						ev.T.ToString("yyyy-MM-dd"),
+						ev.T.ToString("HH:mm:ss"),
+						Csv(ev.Product),
+						Csv(Judge(ev)),
+						Csv(ValueText(ev))
 					}));
 				}
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(form, ex.Message, (string)caption, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(form, ex.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 		}
 	}
